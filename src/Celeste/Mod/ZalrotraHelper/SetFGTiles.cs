@@ -1,0 +1,34 @@
+using Microsoft.Xna.Framework;
+using Monocle;
+using Celeste;
+using Celeste.Mod.Entities;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Celeste.Mod.ZalrotraHelper
+{
+    [CustomEntity("ZalrotraHelper/SetFGTilesTrigger")]
+    public class SetFGTiles : Trigger
+    {
+        private char tileId;
+        private bool used;
+        private bool glitch;
+        GlitchEffect glitcher = new GlitchEffect(GlitchEffect.Duration.Short, false);
+
+        public SetFGTiles(EntityData data, Vector2 offset) : base(data, offset)
+        {
+            tileId = data.Attr("tileId", "").ToCharArray()[0];
+            used = false;
+            glitch = data.Bool("glitch", true);
+        }
+
+        public override void OnEnter(Player player)
+        {
+            base.OnEnter(player);
+            if (used)
+                return;
+            Level level = base.SceneAs<Level>();
+            ParallelUniverseManager.SetRoomFGTiles(level, tileId, glitch);
+            used = true;
+        }
+    }
+}
