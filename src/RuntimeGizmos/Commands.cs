@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using CommandUndoRedo;
+using UnityEngine;
+
+namespace RuntimeGizmos
+{
+    public class SelectCommand : ICommand
+    {
+        readonly TransformGizmo gizmo;
+        readonly List<Transform> before, after;
+
+        public SelectCommand(TransformGizmo gizmo, List<Transform> before, List<Transform> after)
+        {
+            this.gizmo = gizmo;
+            this.before = before;
+            this.after = after;
+        }
+
+        public void Execute() => gizmo.SetTargets(after);
+
+        public void UnExecute() => gizmo.SetTargets(before);
+    }
+
+    public class TransformCommand : ICommand
+    {
+        struct Pose
+        {
+            public Transform t;
+            public Vector3 position, scale;
+            public Quaternion rotation;
+        }
+
+        readonly List<Pose> before = new List<Pose>(), after = new List<Pose>();
+
+        public TransformCommand(List<Transform> targets)
+        {
+            Save(targets, before);
+        }
+
+        public void End(List<Transform> targets) => Save(targets, after);
+
+        static void Save(List<Transform> targets, List<Pose> poses)
+        {
+            foreach (var t in targets)
+                poses.Add(new Pose { t = t, position = t.position, rotation = t.rotation, scale = t.localScale });
+        }
+
+        static void Apply(List<Pose> poses)
+        {
+            foreach (var p in poses)
+            {
+                if (!p.t) continue;
+                p.t.position = p.position;
+                p.t.rotation = p.rotation;
+                p.t.localScale = p.scale;
+            }
+        }
+
+        public void Execute() => Apply(after);
+
+        public void UnExecute() => Apply(before);
+    }
+}
