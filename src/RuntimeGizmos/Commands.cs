@@ -23,27 +23,26 @@ namespace RuntimeGizmos
 
     public class TransformCommand : ICommand
     {
-        struct Pose
+        public struct Pose
         {
             public Transform t;
             public Vector3 position, scale;
             public Quaternion rotation;
         }
 
-        readonly List<Pose> before = new List<Pose>(), after = new List<Pose>();
+        public readonly List<Pose> before = new List<Pose>(), after = new List<Pose>();
 
         public TransformCommand(List<Transform> targets)
         {
-            Save(targets, before);
+            foreach (var t in targets) before.Add(Save(t));
         }
 
-        public void End(List<Transform> targets) => Save(targets, after);
-
-        static void Save(List<Transform> targets, List<Pose> poses)
+        public void End()
         {
-            foreach (var t in targets)
-                poses.Add(new Pose { t = t, position = t.position, rotation = t.rotation, scale = t.localScale });
+            foreach (var p in before) after.Add(Save(p.t));
         }
+
+        static Pose Save(Transform t) => new Pose { t = t, position = t.position, rotation = t.rotation, scale = t.localScale };
 
         static void Apply(List<Pose> poses)
         {
