@@ -115,11 +115,11 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
+            // As in Unity: the object itself always, its children only when active unless asked.
             void Walk(GameObject g)
             {
-                if (!includeInactive && !g.activeInHierarchy) return;
                 list.AddRange(g.components.OfType<T>());
-                foreach (var c in g.transform.children) Walk(c.gameObject);
+                foreach (var c in g.transform.children) if (includeInactive || c.gameObject.activeSelf) Walk(c.gameObject);
             }
             Walk(this);
             return list.ToArray();
@@ -420,7 +420,7 @@ namespace UnityEngine
             for (var t = from.GetType(); t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || !f.IsPublic && !f.IsDefined(typeof(SerializeField)) && t.Assembly != typeof(Object).Assembly) continue;
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || !f.IsPublic && !f.IsDefined(typeof(SerializeField)) && t.Assembly != typeof(Object).Assembly) continue;
                     var v = f.GetValue(from);
                     if (v is UnityEventBase) v = Activator.CreateInstance(f.FieldType);
                     else if (v is Object o) v = map.TryGetValue(o, out var m) ? m : o;
