@@ -8,7 +8,7 @@ using Celeste.Mod.Entities;
 
 namespace Celeste.Mod.ZalrotraHelper
 {
-    [CustomEntity("Zalrotra/ParallelUniverseManager"), Tracked(false)]
+    [CustomEntity("Zalrotra/PUDecal"), Tracked(false)]
     public class PUDecal : Entity
     {
         public Dictionary<int, string> decal_dict;
@@ -56,6 +56,7 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 current_decal = null;
             }
+            else Scene.Add(current_decal = new Decal(name, Position, Vector2.One, Depth));
         }
     }
 }

@@ -49,7 +49,7 @@ namespace Celeste.Mod.ZalrotraHelper {
         }
 
         public override void Load() {
-            On.Celeste.Refill.RefillRoutine += RefillRefill.OneUseRefillSaveCopy;
+            On.Celeste.Refill.RefillRoutine += RefreshHearts;
 
             Everest.Events.Level.OnLoadBackdrop += onLoadBackdrop;
             On.Celeste.DisplacementRenderer.BeforeRender += RippleEffect.OnDisplacementRendererBeforeRender;
@@ -449,10 +449,19 @@ namespace Celeste.Mod.ZalrotraHelper {
         }
 
         public override void Unload() {
-            On.Celeste.Refill.RefillRoutine -= RefillRefill.OneUseRefillSaveCopy;
+            On.Celeste.Refill.RefillRoutine -= RefreshHearts;
 
             Everest.Events.Level.OnLoadBackdrop -= onLoadBackdrop;
             On.Celeste.DisplacementRenderer.BeforeRender -= RippleEffect.OnDisplacementRendererBeforeRender;
+            Everest.Events.Level.OnLoadLevel -= ParallelUniverseManager.OnLoadLevel;
+            Everest.Events.Level.OnExit -= ParallelUniverseManager.OnExit;
+            Everest.Events.Level.OnExit -= LiminalFinalRunApparition.OnExit;
+            Everest.Events.Level.OnTransitionTo -= LiminalTileMarker.TransitionAwake;
+            On.Celeste.Player.Die -= ShieldedGoldenBerry.ShieldedBerryCheck;
+            On.Celeste.Actor.TrySquishWiggle_CollisionData -= Grenade.SquishWiggleHack;
+            On.Celeste.Player.OnSquish -= Grenade.OnPlayerSquish;
+            On.Celeste.Actor.TrySquishWiggle_CollisionData_int_int -= Grenade.SquishWiggleHack_int_int;
+            On.Celeste.Strawberry.OnPlayer -= ShieldedGoldenBerry.OnPlayer;
             
         }
     }

@@ -28,7 +28,7 @@ namespace Celeste.Mod.ZalrotraHelper{
 
             foreach(string roomName in roomNames) {
                 foreach(EntityData e in (Engine.Scene as Level).Session.MapData.Get(roomName).Entities) {
-                    if (e.Name == "ZalrotrasDSidesAfterStory/CatsnugCollectible" || e.Name == "ZalrotrasDSidesAfterStory/Collectible") {
+                    if (e.Name == "ZalrotrasDSidesAfterStory/CatsnugCollectible" || e.Name == "ZalrotrasDSidesAfterStory/Collectible" || e.Name == "ZalrotraHelper/Collectible") {
                         ZalrotraHelper.Log(e.Attr("groupName","") + " " + e.Attr("identifier","") + " room: " + roomName + " " + e.Position.ToString());
                     }
                 }
@@ -93,7 +93,7 @@ namespace Celeste.Mod.ZalrotraHelper{
 
         [Command("pum_refresh", "Gets the current tile data.")]
         public static void PUMRefresh(float time, float chance, string tiles) {
-            ParallelUniverseManager.GetLevelData(Engine.Scene as Level, refresh: true);
+            ParallelUniverseManager.GetLevelData(Engine.Scene as Level, forced: true);
         }
 
         [Command("quavolin_zoom_to", "Zoom at [zoom, x, y, duration].")]
@@ -112,7 +112,7 @@ namespace Celeste.Mod.ZalrotraHelper{
 
             }
             else {
-                (Engine.Scene as Level).ZoomTo(new Vector2(x, y), zoom, duration);
+                (Engine.Scene as Level).Add(new Entity { new Coroutine((Engine.Scene as Level).ZoomTo(new Vector2(x, y), zoom, duration)) });
 
             }
 
