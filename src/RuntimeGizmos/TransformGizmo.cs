@@ -95,7 +95,8 @@ namespace RuntimeGizmos
 
         void Select()
         {
-            Transform hit = Physics.Raycast(cam.ScreenPointToRay(Input.mousePosition), out var info) ? info.transform.root : null;
+            var hit = Physics.Raycast(cam.ScreenPointToRay(Input.mousePosition), out var info) ? info.transform.root : null;
+            if (hit && !hit.GetComponent<ToyBox.ToyBuilding>()) hit = null;
             if (Held(AddSelection)) AddTarget(hit);
             else if (Held(RemoveSelection)) RemoveTarget(hit);
             else
