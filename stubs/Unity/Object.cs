@@ -60,6 +60,7 @@ namespace UnityEngine
             root.name = src.name + "(Clone)";
             foreach (var (a, b) in map) if (a is Component) Engine.CopyFields(a, b, map);
             if (parent) root.transform.Attach(parent, stays);
+            else (root.transform.localPosition, root.transform.localRotation) = (src.transform.position, src.transform.rotation);
             return (T)map[original];
         }
 
