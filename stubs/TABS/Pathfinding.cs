@@ -1,4 +1,4 @@
-// Stand-in for the A* Pathfinding Project the game ships: a plain graph with a node on top of each collider on the mask's layers.
+// Stand-in for the A* Pathfinding Project the game ships: a plain graph with a node on top of each collider on the mask's layers in its bounds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +25,7 @@ namespace Pathfinding
         internal readonly List<GraphNode> nodes = new List<GraphNode>();
         public void GetNodes(Action<GraphNode> action) => nodes.ToList().ForEach(action);
         internal abstract void Scan();
+        internal abstract void Update(Bounds area);
     }
 
     public sealed class RecastGraph : NavGraph
@@ -37,12 +38,21 @@ namespace Pathfinding
         internal override void Scan()
         {
             nodes.Clear();
+            Update(new Bounds(forcedBoundsCenter, forcedBoundsSize));
+        }
+
+        // Nodes in the area are dropped, then one is put on top of each solid collider on the mask's layers inside the area and the forced bounds; walkable where as wide as the character.
+        internal override void Update(Bounds area)
+        {
+            var within = new Bounds(forcedBoundsCenter, forcedBoundsSize);
+            nodes.RemoveAll(n => new Bounds(area.center, area.size + Vector3.one * 0.01f).Contains((Vector3)n.position));
             foreach (var c in UnityEngine.Object.FindObjectsOfType<Collider>())
-                if (c.enabled && (mask & 1 << c.gameObject.layer) != 0)
-                {
-                    var b = c.bounds;
-                    nodes.Add(new GraphNode { position = new Int3(new Vector3(b.center.x, b.max.y, b.center.z)), Walkable = !c.isTrigger });
-                }
+            {
+                var b = c.bounds;
+                var p = new Vector3(b.center.x, b.max.y, b.center.z);
+                if (c.enabled && !c.isTrigger && (mask & 1 << c.gameObject.layer) != 0 && area.Contains(p) && within.Contains(p))
+                    nodes.Add(new GraphNode { position = new Int3(p), Walkable = Mathf.Min(b.size.x, b.size.z) >= 2 * characterRadius });
+            }
         }
     }
 
@@ -71,7 +81,7 @@ namespace Pathfinding
             foreach (var g in graphsToScan ?? graphs) g.Scan();
         }
 
-        public void UpdateGraphs(Bounds bounds) => Scan();
+        public void UpdateGraphs(Bounds bounds) => Array.ForEach(graphs, g => g.Update(bounds));
     }
 
     public sealed class Seeker : MonoBehaviour { }

@@ -115,7 +115,7 @@ namespace UnityEngine
             set => this = Euler(value);
         }
 
-        static float Deg(double r) { var d = (float)(r * Mathf.Rad2Deg) % 360; d = d < 0 ? d + 360 : d; return d >= 359.9999f ? 0 : d; }
+        static float Deg(double r) { var d = (float)(r * Mathf.Rad2Deg) % 360; d = d <= 0 ? d + 360 : d; return d >= 359.9999f ? 0 : d; }
         public override bool Equals(object o) => o is Quaternion q && this == q;
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
         public override string ToString() => $"({x:F3}, {y:F3}, {z:F3}, {w:F3})";

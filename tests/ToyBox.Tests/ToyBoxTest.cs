@@ -16,6 +16,8 @@ namespace ToyBox.Tests
     public abstract class ToyBoxTest : IDisposable
     {
         protected const string Quad = "o body\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n";
+        // Two objects: a flat 4x4 floor and a thin 2-high post.
+        protected const string Pair = "o floor\nv 0 0 0\nv 4 0 0\nv 4 0 4\nv 0 0 4\nf 1 2 3 4\no post\nv 0 0 0\nv 0 2 0\nv 0.2 2 0\nf 5 6 7\n";
         protected readonly string Plugins = Path.Combine(Path.GetTempPath(), "toybox-" + Guid.NewGuid().ToString("N"));
 
         protected ToyBoxTest()
@@ -43,6 +45,7 @@ namespace ToyBox.Tests
 
         protected static void Step(int frames = 1) => TABSGame.Step(frames);
         protected static void Click(Button button) => button.OnPointerClick(null);
+        protected static void Click(Toggle toggle) => toggle.OnPointerClick(null);
         protected static Button ToolboxButton => UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.GetComponent<Image>()?.sprite == Main.ToolBoxSprite);
 
         protected static void OpenWindow()
@@ -57,6 +60,22 @@ namespace ToyBox.Tests
         protected static Button ModelButton(string label) =>
             ToyWindow.Instance.ButtonListParent.GetComponentsInChildren<Button>(true).First(b => b.GetComponentInChildren<TextMeshProUGUI>().text == label);
 
+        // Starts with the pair model (on another map if given), opens the window and spawns it from its button.
+        protected ToyBuilding SpawnPair(string map = null)
+        {
+            AddObj("Toys/pair.obj", Pair);
+            StartGame();
+            if (map != null)
+            {
+                TABSGame.LoadMap(map);
+                Step(2);
+            }
+            OpenWindow();
+            Click(ModelButton("Toys/pair"));
+            Step();
+            return ToyBuilding.Buildings.Single();
+        }
+
         protected static bool StepUntil(Func<bool> done)
         {
             for (int i = 0; i < 500 && !done(); i++)
@@ -70,6 +89,7 @@ namespace ToyBox.Tests
         public void Dispose()
         {
             ToyWindowHandler.Watcher?.Dispose();
+            (ToyWindow.currentType, ToyWindow.currentSpace, ToyWindow.currentPoint) = (0, 0, 0);
             TABSGame.Reset();
             Directory.Delete(Plugins, true);
         }
