@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace RuntimeGizmos
 {
-    public class SelectCommand : ICommand
+    class SelectCommand : ICommand
     {
         readonly TransformGizmo gizmo;
         readonly List<Transform> before, after;
@@ -21,7 +21,7 @@ namespace RuntimeGizmos
         public void UnExecute() => gizmo.SetTargets(before);
     }
 
-    public class TransformCommand : ICommand
+    class TransformCommand : ICommand
     {
         public struct Pose
         {

@@ -116,10 +116,10 @@ namespace RuntimeGizmos
             Record(before, addCommand);
         }
 
-        public void RemoveTarget(Transform target, bool addCommand = true)
+        void RemoveTarget(Transform target)
         {
             var before = new List<Transform>(targets);
-            if (targets.Remove(target)) Record(before, addCommand);
+            if (targets.Remove(target)) Record(before, true);
         }
 
         public void ClearTargets(bool addCommand = true)
@@ -130,7 +130,7 @@ namespace RuntimeGizmos
             Record(before, addCommand);
         }
 
-        public void SetTargets(List<Transform> list)
+        internal void SetTargets(List<Transform> list)
         {
             targets.Clear();
             targets.AddRange(list.FindAll(t => t));
