@@ -335,17 +335,26 @@ namespace Celeste {
 
     public class Glider : Actor {
         public Holdable Hold;
-        public Glider(Vector2 position, bool bubble, bool tutorial) : base(position) { Collider = new Hitbox(8f, 10f, -4f, -10f); Add(Hold = new Holdable(0.3f)); }
+        private bool bubble;
+        public Glider(Vector2 position, bool bubble, bool tutorial) : base(position) { this.bubble = bubble; Collider = new Hitbox(8f, 10f, -4f, -10f); Add(Hold = new Holdable(0.3f)); }
+        public Glider(EntityData data, Vector2 offset) : this(data.Position + offset, data.Bool("bubble"), data.Bool("tutorial")) { }
     }
 
     public class Spring : Entity {
         public enum Orientations { Floor, WallLeft, WallRight }
         public Orientations Orientation;
-        public Spring(Vector2 position, Orientations orientation, bool playerCanUse) : base(position) { Orientation = orientation; }
+        public Spring(Vector2 position, Orientations orientation, bool playerCanUse) : base(position) {
+            Orientation = orientation;
+            Collider = new Hitbox(16f, 6f, -8f, -6f);
+            Add(new HoldableCollider(h => h.OnHitSpring?.Invoke(this)));
+        }
     }
 
     public class Seeker : Actor { public Seeker(Vector2 position) : base(position) { } }
-    public class SeekerBarrier : Solid { public SeekerBarrier(Vector2 position, float width, float height) : base(position, width, height, false) { Collidable = false; } }
+    public class SeekerBarrier : Solid {
+        public SeekerBarrier(Vector2 position, float width, float height) : base(position, width, height, false) { Collidable = false; }
+        public SeekerBarrier(EntityData data, Vector2 offset) : this(data.Position + offset, data.Width, data.Height) { }
+    }
     public class TempleGate : Solid { public TempleGate(Vector2 position, int height) : base(position, 8f, height, true) { } }
     public class TouchSwitch : Entity { public static ParticleType P_FireWhite = new ParticleType(); public bool Activated; public void TurnOn() => Activated = true; }
     public class Booster : Entity { public void PlayerReleased() { } public void PlayerDied() { } }

@@ -147,7 +147,11 @@ namespace Celeste {
 
     public class Level : Scene {
         public static Dictionary<string, Func<EntityData, Vector2, EntityID, Entity>> EntityLoaders = new Dictionary<string, Func<EntityData, Vector2, EntityID, Entity>> {
-            ["refill"] = (d, o, id) => new Refill(d, o)
+            ["refill"] = (d, o, id) => new Refill(d, o),
+            ["glider"] = (d, o, id) => new Glider(d, o),
+            ["spring"] = (d, o, id) => new Spring(d.Position + o, Spring.Orientations.Floor, true),
+            ["seekerBarrier"] = (d, o, id) => new SeekerBarrier(d, o),
+            ["dashBlock"] = (d, o, id) => new DashBlock(d, o)
         };
         public Session Session;
         public Camera Camera = new Camera();

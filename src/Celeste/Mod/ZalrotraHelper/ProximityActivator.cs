@@ -18,6 +18,18 @@ namespace Celeste.Mod.ZalrotraHelper
         public override void EntityAwake()
         {
             player = (Scene as Level).Tracker.GetEntity<Player>();
+            Monocle.Entity ticker = new Monocle.Entity();
+            ticker.Add(new Monocle.Coroutine(Tick()));
+            Scene.Add(ticker);
+        }
+
+        private System.Collections.IEnumerator Tick()
+        {
+            while (Entity?.Scene != null)
+            {
+                Update();
+                yield return null;
+            }
         }
 
         public override void Update()

@@ -27,8 +27,8 @@ namespace Celeste.Mod.ZalrotraHelper
         {
             Add(new ProximityRenderer(240f));
 
-            SpawnPosition = new Vector2(Center.X, Center.Y);
             Collider = new Hitbox(64, 24, -20, -12);
+            SpawnPosition = new Vector2(Center.X, Center.Y);
             Add(new PlayerCollider(OnPlayerCollide));
             MovingMultiplier = 1;
 
