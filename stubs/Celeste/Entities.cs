@@ -243,7 +243,7 @@ namespace Celeste {
         private static List<Follower> stored = new List<Follower>();
         public List<Follower> Followers = new List<Follower>();
         public Leader() : base(true, false) { }
-        public void GainFollower(Follower follower) { follower.Leader?.Followers.Remove(follower); follower.Leader = this; Followers.Add(follower); }
+        public void GainFollower(Follower follower) { follower.Leader?.Followers.Remove(follower); follower.Leader = this; Followers.Add(follower); follower.Entity.AddTag(Tags.Persistent); }
         public static void StoreStrawberries(Leader leader) {
             foreach (Follower f in leader.Followers.FindAll(x => x.Entity is Strawberry)) { leader.Followers.Remove(f); f.Leader = null; f.Entity.AddTag(Tags.Global); stored.Add(f); }
         }
@@ -259,6 +259,7 @@ namespace Celeste {
         public Leader Leader;
         public EntityID ParentEntityID;
         public Follower(EntityID entityID = default) : base(true, false) { ParentEntityID = entityID; }
+        public override void EntityRemoved(Scene scene) { Leader?.Followers.Remove(this); Leader = null; }
     }
 
     public class Trigger : Entity {
@@ -323,7 +324,7 @@ namespace Celeste {
     public class CrystalStaticSpinner : Entity {
         private Entity filler;
         private CrystalColor color;
-        public CrystalStaticSpinner(Vector2 position, bool attachToSolid, CrystalColor color) : base(position) { this.color = color; Collider = new Circle(6f); }
+        public CrystalStaticSpinner(Vector2 position, bool attachToSolid, CrystalColor color) : base(position) { this.color = color; Collider = new Circle(6f); Add(new Image(GFX.Game["danger/crystal/fg_" + color.ToString().ToLower() + "00"])); }
     }
 
     public class CassetteBlockManager : Entity {

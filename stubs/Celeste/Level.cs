@@ -67,6 +67,7 @@ namespace Celeste {
         public Rectangle Bounds;
         public List<EntityData> Entities = new List<EntityData>(), Triggers = new List<EntityData>();
         public List<Vector2> Spawns = new List<Vector2>();
+        public List<DecalData> FgDecals = new List<DecalData>(), BgDecals = new List<DecalData>();
         public Vector2 Position => new Vector2(Bounds.X, Bounds.Y);
         public Rectangle TileBounds => new Rectangle(Bounds.X / 8, Bounds.Y / 8, Bounds.Width / 8, Bounds.Height / 8);
         public LevelData(BinaryPacker.Element e) {
@@ -75,6 +76,9 @@ namespace Celeste {
             foreach (BinaryPacker.Element c in e.Children) {
                 if (c.Name == "solids") Solids = c.Attr("innerText");
                 else if (c.Name == "bg") Bg = c.Attr("innerText");
+                else if (c.Name.EndsWith("decals"))
+                    foreach (BinaryPacker.Element d in c.Children)
+                        (c.Name == "fgdecals" ? FgDecals : BgDecals).Add(new DecalData { Texture = d.Attr("texture").Replace(".png", ""), Position = new Vector2(d.AttrFloat("x"), d.AttrFloat("y")), Scale = new Vector2(d.AttrFloat("scaleX", 1f), d.AttrFloat("scaleY", 1f)) });
                 else if (c.Name == "entities" || c.Name == "triggers")
                     foreach (BinaryPacker.Element en in c.Children) {
                         EntityData d = new EntityData {
@@ -148,6 +152,7 @@ namespace Celeste {
     public class Level : Scene {
         public static Dictionary<string, Func<EntityData, Vector2, EntityID, Entity>> EntityLoaders = new Dictionary<string, Func<EntityData, Vector2, EntityID, Entity>> {
             ["refill"] = (d, o, id) => new Refill(d, o),
+            ["spinner"] = (d, o, id) => new CrystalStaticSpinner(d.Position + o, d.Bool("attachToSolid"), d.Enum("color", CrystalColor.Blue)),
             ["glider"] = (d, o, id) => new Glider(d, o),
             ["spring"] = (d, o, id) => new Spring(d.Position + o, Spring.Orientations.Floor, true),
             ["seekerBarrier"] = (d, o, id) => new SeekerBarrier(d, o),
@@ -186,6 +191,9 @@ namespace Celeste {
                 Background.Backdrops = map.CreateBackdrops(map.Background);
             }
             Vector2 spawn = (Session.RespawnPoint ??= DefaultSpawnPoint);
+            foreach (DecalData d in ld.FgDecals) Add(new Decal(d.Texture, ld.Position + d.Position, d.Scale, -10500));
+            foreach (DecalData d in ld.BgDecals) Add(new Decal(d.Texture, ld.Position + d.Position, d.Scale, 9000));
+            if (ld.Entities.Exists(d => d.Name == "cassetteBlock") && Tracker.GetEntity<CassetteBlockManager>() == null) Add(new CassetteBlockManager());
             foreach (EntityData d in ld.Entities.Concat(ld.Triggers))
                 if (EntityLoaders.TryGetValue(d.Name, out var load) && load(d, ld.Position, new EntityID(ld.Name, d.ID)) is Entity e) Add(e);
             if (playerIntro != Player.IntroTypes.Transition) Add(new Player(spawn));

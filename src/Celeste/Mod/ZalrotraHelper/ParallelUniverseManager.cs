@@ -164,6 +164,8 @@ namespace Celeste.Mod.ZalrotraHelper
         public static void OnExit(Level level, LevelExit exit, LevelExit.Mode mode, Session session, HiresSnow snow)
         {
             initial_tile_data = null;
+            initial_texture_data = null;
+            initial_bg_data = null;
         }
 
         // The boundary calculations should be used instead of the calculations performed by the base level loader

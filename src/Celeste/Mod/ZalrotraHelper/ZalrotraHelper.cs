@@ -396,9 +396,9 @@ namespace Celeste.Mod.ZalrotraHelper {
                 Vector2 playerPos = player.Position - new Vector2(level.Bounds.Left, level.Bounds.Top);
 
                 level.UnloadLevel();
+                level.Session.Level = roomName;
                 level.LoadLevel(Player.IntroTypes.None, false);
 
-                level.Session.Level = roomName;
                 level.Entities.UpdateLists();
                 level.Tracker.GetEntity<Player>().RemoveSelf();
                 level.Add(player);
