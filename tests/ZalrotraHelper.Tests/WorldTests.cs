@@ -227,12 +227,12 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void ColorGradeTriggerSnapsOrFades()
         {
-            Level level = Play("a", '1', Box("ZalrotraHelper/ColorGradeTrigger", 32, ",'colorGrade':'cold'"), Box("ZalrotraHelper/ColorGradeTrigger", 192, ",'colorGrade':'none','fadeTime':1"));
+            Level level = Play("a", '1', Box("ZalrotraHelper/ColorGradeTrigger", 32, ",'colorGrade':'cold'"), Box("ZalrotraHelper/ColorGradeTrigger", 192, ",'colorGrade':'none','fadeTime':2"));
             var l = new DynData<Level>(level);
             Host.Step();
             Assert.Equal(("cold", 1f), (level.Session.ColorGrade, l.Get<float>("colorGradeEase")));
             Move(200);
-            Host.Step(29);
+            Host.Step(59);
             Assert.Null(level.Session.ColorGrade);
             Assert.InRange(l.Get<float>("colorGradeEase"), 0.45f, 0.55f);
         }

@@ -25,7 +25,7 @@ namespace Celeste.Mod.ZalrotraHelper {
             }
             else
             {
-                level?.NextColorGrade(colorGrade, fadeTime);
+                level?.NextColorGrade(colorGrade, 1f / fadeTime);
             }
         }
     }
