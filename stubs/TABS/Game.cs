@@ -7,7 +7,6 @@ using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
 using Landfall.TABS.UnitPlacement;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -71,10 +70,9 @@ public static class TABSGame
     public static void Boot()
     {
         var canvas = new GameObject("PopupPanelCanvas", typeof(RectTransform), typeof(Canvas));
-        var services = new GameObject("Services", typeof(EventSystem));
+        var services = new GameObject("Services");
         Object.DontDestroyOnLoad(canvas);
         Object.DontDestroyOnLoad(services);
-        EventSystem.current = services.GetComponent<EventSystem>();
         var states = services.AddComponent<GameStateManager>();
         var modes = services.AddComponent<GameModeService>();
         modes.CurrentGameMode = new GameModeBase { GameStateManager = states };

@@ -92,7 +92,6 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active;
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static Scene GetActiveScene() => active;
 
         // A single load destroys every object not kept by DontDestroyOnLoad; build makes the new scene's objects.
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single, Action build = null)

@@ -10,33 +10,24 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; set; }
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         public static void Press(KeyCode key)
         {
             if (held.Add(key)) down.Add(key);
         }
 
-        public static void Release(KeyCode key)
-        {
-            if (held.Remove(key)) up.Add(key);
-        }
+        public static void Release(KeyCode key) => held.Remove(key);
 
-        // Called by the frame step after every frame: down/up last one frame.
-        public static void EndFrame()
-        {
-            down.Clear();
-            up.Clear();
-        }
+        // Called by the frame step after every frame: down lasts one frame.
+        public static void EndFrame() => down.Clear();
 
         public static void Reset()
         {

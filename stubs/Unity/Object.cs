@@ -75,7 +75,6 @@ namespace UnityEngine
         [NonSerialized] internal bool persistent;
         public bool activeSelf { get; private set; } = true;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
 
@@ -131,16 +130,14 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
-            var mesh = Mesh.Cube();
-            g.AddComponent<MeshFilter>().sharedMesh = mesh;
+            g.AddComponent<MeshFilter>().sharedMesh = Mesh.Cube();
             g.AddComponent<MeshRenderer>();
-            if (type == PrimitiveType.Sphere) g.AddComponent<SphereCollider>();
-            else g.AddComponent<MeshCollider>().sharedMesh = mesh;
+            g.AddComponent<SphereCollider>();
             return g;
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere }
 
     public class Component : Object
     {
@@ -149,9 +146,7 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public override string name { get => go.name; set => go.name = value; }
         public Transform transform => go.transform;
-        public string tag => go.tag;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type t) => go.GetComponent(t);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -198,9 +193,7 @@ namespace UnityEngine
             if (co != null) co.done = true;
         }
 
-        public void StopAllCoroutines() => Engine.coroutines.ForEach(c => c.done |= c.owner == this);
         public void Invoke(string method, float delay) => Engine.invokes.Add((this, method, Time.time + delay));
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -257,9 +250,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime => Engine.Step;
         public static float time { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Screen
@@ -270,7 +261,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
@@ -290,7 +280,6 @@ namespace UnityEngine
         {
             while (count-- > 0)
             {
-                Time.frameCount++;
                 Time.time += Step;
                 var all = Behaviours();
                 foreach (var b in all.Where(b => b && b.isActiveAndEnabled && !b.started)) { b.started = true; Call(b, "Start"); }
@@ -408,7 +397,6 @@ namespace UnityEngine
             var g = new GameObject(src.name, src.transform.GetType());
             g.SetActiveRaw(src.activeSelf);
             g.layer = src.layer;
-            g.tag = src.tag;
             map[src] = g;
             map[src.transform] = g.transform;
             foreach (var c in src.components) if (!(c is Transform)) map[c] = Create(g, c.GetType());

@@ -59,19 +59,16 @@ namespace UnityEngine
         public Shader shader;
         public Color color = Color.white;
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Material(Material source) { shader = source.shader; color = source.color; name = source.name; }
         public bool SetPass(int pass) => true;
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material[] sharedMaterials = { new Material(Shader.Find("Standard")) };
         public LightProbeUsage lightProbeUsage;
         public ReflectionProbeUsage reflectionProbeUsage;
@@ -79,7 +76,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode;
         public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => Physics.World(transform, GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default);
     }
 
@@ -110,13 +106,13 @@ namespace UnityEngine
 
     public sealed class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
+        public bool isKinematic;
         public RigidbodyInterpolation interpolation;
     }
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
         public Transform transform => collider?.transform;
@@ -135,7 +131,7 @@ namespace UnityEngine
             hit.distance = maxDistance;
             foreach (var c in Object.FindObjectsOfType<Collider>())
                 if (c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && c.bounds.IntersectRay(ray, out var d) && d <= hit.distance)
-                    hit = new RaycastHit { point = ray.GetPoint(d), distance = d, collider = c, normal = -ray.direction };
+                    hit = new RaycastHit { point = ray.GetPoint(d), distance = d, collider = c };
             return hit.collider;
         }
 
@@ -150,10 +146,9 @@ namespace UnityEngine
 
     public partial class Camera : Behaviour
     {
-        public float fieldOfView = 60, nearClipPlane = 0.3f, farClipPlane = 1000;
+        public float fieldOfView = 60;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
     }
 
     public sealed class Canvas : Behaviour

@@ -17,8 +17,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var c in calls.ToArray()) c(); }
     }
 
@@ -26,20 +24,14 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg) { foreach (var c in calls.ToArray()) c(arg); }
     }
 }
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler { }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+    public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
 
     public class BaseEventData
     {
@@ -52,11 +44,7 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 
-    public class EventSystem : MonoBehaviour
-    {
-        public static EventSystem current { get; set; }
-        public bool IsPointerOverGameObject() => false;
-    }
+    public class EventSystem : MonoBehaviour { }
 }
 
 namespace UnityEngine.UI
@@ -77,7 +65,7 @@ namespace UnityEngine.UI
         protected bool Usable => isActiveAndEnabled && interactable;
     }
 
-    public class Button : Selectable, IPointerClickHandler
+    public class Button : Selectable
     {
         public UnityEvent onClick = new UnityEvent();
 
@@ -87,7 +75,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
+    public class Toggle : Selectable
     {
         [SerializeField] bool m_IsOn;
         public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();
@@ -109,20 +97,17 @@ namespace UnityEngine.UI
         }
     }
 
-    public class LayoutGroup : MonoBehaviour { }
-    public class VerticalLayoutGroup : LayoutGroup { }
+    public class VerticalLayoutGroup : MonoBehaviour { }
 }
 
 namespace TMPro
 {
-    public class TMP_Text : Graphic
+    public class TextMeshProUGUI : Graphic
     {
         public string text = "";
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
-
-    public class TMP_InputField : Selectable, ISelectHandler, IDeselectHandler
+    public class TMP_InputField : Selectable
     {
         [SerializeField] string m_Text = "";
         public bool onFocusSelectAll, isFocused;
