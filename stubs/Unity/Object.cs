@@ -32,12 +32,9 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) => Engine.Kill(o);
         public static void DontDestroyOnLoad(Object o) => ((o as Component)?.gameObject ?? (GameObject)o).transform.root.gameObject.persistent = true;
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var copy = Instantiate(original, null, false, true);
+            var copy = Copy(original, null);
             var t = (copy as Component)?.transform ?? (copy as GameObject).transform;
             t.position = position;
             t.rotation = rotation;
@@ -45,22 +42,21 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            var copy = Instantiate(original, parent, worldPositionStays, false);
+            var copy = Copy(original, parent);
             Engine.Enter(((copy as Component)?.gameObject ?? copy as GameObject));
             return copy;
         }
 
-        static T Instantiate<T>(T original, Transform parent, bool stays, bool _) where T : Object
+        static T Copy<T>(T original, Transform parent) where T : Object
         {
             var src = (original as Component)?.gameObject ?? (GameObject)(Object)original;
             var map = new Dictionary<Object, Object>();
             var root = Engine.Clone(src, map);
             root.name = src.name + "(Clone)";
             foreach (var (a, b) in map) if (a is Component) Engine.CopyFields(a, b, map);
-            if (parent) root.transform.Attach(parent, stays);
-            else (root.transform.localPosition, root.transform.localRotation) = (src.transform.position, src.transform.rotation);
+            root.transform.Attach(parent, false);
             return (T)map[original];
         }
 
