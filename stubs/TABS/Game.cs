@@ -183,10 +183,8 @@ namespace Landfall.TABS.UnitPlacement
 
     public sealed class PlacementUI : MonoBehaviour
     {
-        public string SelectedUnit;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void SelectUnit(string unit) => SelectedUnit = unit;
+        public void SelectUnit(string unit) { }
     }
 }
 
