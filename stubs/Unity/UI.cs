@@ -63,6 +63,14 @@ namespace UnityEngine.UI
     {
         public bool interactable = true;
         protected bool Usable => isActiveAndEnabled && interactable;
+
+        // A value change fires the event; setting the same value does not.
+        protected static void Set<T>(ref T field, T value, UnityEvent<T> changed)
+        {
+            if (Equals(field, value)) return;
+            field = value;
+            changed.Invoke(value);
+        }
     }
 
     public class Button : Selectable
@@ -80,16 +88,7 @@ namespace UnityEngine.UI
         [SerializeField] bool m_IsOn;
         public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();
 
-        public bool isOn
-        {
-            get => m_IsOn;
-            set
-            {
-                if (m_IsOn == value) return;
-                m_IsOn = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public bool isOn { get => m_IsOn; set => Set(ref m_IsOn, value, onValueChanged); }
 
         public void OnPointerClick(PointerEventData eventData)
         {
@@ -114,17 +113,7 @@ namespace TMPro
         public UnityEvent<string> onValueChanged = new UnityEvent<string>(), onEndEdit = new UnityEvent<string>(),
             onSelect = new UnityEvent<string>(), onDeselect = new UnityEvent<string>();
 
-        public string text
-        {
-            get => m_Text;
-            set
-            {
-                value ??= "";
-                if (m_Text == value) return;
-                m_Text = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public string text { get => m_Text; set => Set(ref m_Text, value ?? "", onValueChanged); }
 
         public void OnSelect(BaseEventData eventData)
         {
@@ -145,15 +134,6 @@ namespace TMPro
         [SerializeField] int m_Value;
         public UnityEvent<int> onValueChanged = new UnityEvent<int>();
 
-        public int value
-        {
-            get => m_Value;
-            set
-            {
-                if (m_Value == value) return;
-                m_Value = value;
-                onValueChanged.Invoke(value);
-            }
-        }
+        public int value { get => m_Value; set => Set(ref m_Value, value, onValueChanged); }
     }
 }
