@@ -157,7 +157,7 @@ namespace ToyBox.Tests
         {
             Assert.Equal("a b", "\ta  \t b ".Clean());
             Assert.Equal(new Color(0.3f, 0.2f, 0.1f, 0.4f), new Color(0.1f, 0.2f, 0.3f, 0.4f).FlipRB());
-            Assert.Equal(new Color32(3, 2, 1, 4).FlipRB().FlipRB().b, new Color32(3, 2, 1, 4).b);
+            Assert.Equal(1, new Color32(3, 2, 1, 4).FlipRB().r);
 
             var path = AddObj("Parts/two.obj",
                 "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nvt 0 0\nvn 0 0 1\no\tfirst  part\nusemtl Red\nf 1/1/1 2/1/1 3/1/1 4/1/1\n" +
