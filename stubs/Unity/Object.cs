@@ -194,16 +194,10 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public abstract class CustomYieldInstruction
+    public sealed class WaitUntil
     {
-        public abstract bool keepWaiting { get; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
+        internal readonly Func<bool> predicate;
         public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-        public override bool keepWaiting => !predicate();
     }
 
     public sealed class WaitForSeconds : YieldInstruction
@@ -239,7 +233,7 @@ namespace UnityEngine
         internal void Tick()
         {
             if (!owner || !owner.gameObject.activeInHierarchy) done = true;
-            if (done || wait is WaitForSeconds && Time.time < until - 1e-4f || wait is CustomYieldInstruction c && c.keepWaiting || wait is Coroutine o && !o.done) return;
+            if (done || wait is WaitForSeconds && Time.time < until - 1e-4f || wait is WaitUntil u && !u.predicate() || wait is Coroutine o && !o.done) return;
             Advance();
         }
     }

@@ -18,7 +18,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
