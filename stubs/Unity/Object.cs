@@ -30,12 +30,13 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object o) => Engine.Kill(o);
-        public static void DontDestroyOnLoad(Object o) => ((o as Component)?.gameObject ?? (GameObject)o).transform.root.gameObject.persistent = true;
+        public static void DontDestroyOnLoad(Object o) => Owner(o).transform.root.gameObject.persistent = true;
+        static GameObject Owner(Object o) => (o as Component)?.gameObject ?? (GameObject)o;
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = Copy(original, null);
-            var t = (copy as Component)?.transform ?? (copy as GameObject).transform;
+            var t = Owner(copy).transform;
             t.position = position;
             t.rotation = rotation;
             Engine.Enter(t.gameObject);
@@ -45,13 +46,13 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             var copy = Copy(original, parent);
-            Engine.Enter(((copy as Component)?.gameObject ?? copy as GameObject));
+            Engine.Enter(Owner(copy));
             return copy;
         }
 
         static T Copy<T>(T original, Transform parent) where T : Object
         {
-            var src = (original as Component)?.gameObject ?? (GameObject)(Object)original;
+            var src = Owner(original);
             var map = new Dictionary<Object, Object>();
             var root = Engine.Clone(src, map);
             root.name = src.name + "(Clone)";
