@@ -45,7 +45,8 @@ namespace Pathfinding
         internal override void Update(Bounds area)
         {
             var within = new Bounds(forcedBoundsCenter, forcedBoundsSize);
-            nodes.RemoveAll(n => new Bounds(area.center, area.size + Vector3.one * 0.01f).Contains((Vector3)n.position));
+            var grown = new Bounds(area.center, area.size + Vector3.one * 0.01f);
+            nodes.RemoveAll(n => grown.Contains((Vector3)n.position));
             foreach (var c in UnityEngine.Object.FindObjectsOfType<Collider>())
             {
                 var b = c.bounds;
