@@ -15,9 +15,14 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
 
         public Vector3[] vertices { get => verts; set { verts = value; RecalculateBounds(); } }
-        public int subMeshCount { get => subMeshes.Count; set { while (subMeshes.Count < value) subMeshes.Add(new int[0]); } }
         public int[] triangles { get => subMeshes.SelectMany(t => t).ToArray(); set { subMeshes.Clear(); subMeshes.Add(value); } }
-        public void SetTriangles(int[] tris, int submesh) { subMeshCount = submesh + 1; subMeshes[submesh] = tris; }
+
+        public void SetTriangles(int[] tris, int submesh)
+        {
+            while (subMeshes.Count <= submesh) subMeshes.Add(new int[0]);
+            subMeshes[submesh] = tris;
+        }
+
         public int[] GetTriangles(int submesh) => subMeshes[submesh];
 
         public void RecalculateBounds()
