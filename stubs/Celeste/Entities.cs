@@ -12,7 +12,6 @@ namespace Celeste {
 
     public struct CollisionData {
         public Vector2 Direction, Moved, TargetPosition;
-        public Platform Hit;
         public Solid Pusher;
     }
 
@@ -22,7 +21,6 @@ namespace Celeste {
 
     public class Platform : Entity {
         public Func<Player, Vector2, DashCollisionResults> OnDashCollide;
-        public Vector2 LiftSpeed;
         public bool Safe;
         public Platform(Vector2 position, bool safe) : base(position) { Safe = safe; }
     }
@@ -61,7 +59,7 @@ namespace Celeste {
                 Solid solid = CollideFirst<Solid>(Position + axis * Math.Sign(move));
                 if (solid != null) {
                     movementCounter *= Vector2.One - axis;
-                    onCollide?.Invoke(new CollisionData { Direction = axis * Math.Sign(move), Moved = axis * moved, TargetPosition = Position + axis * (move - moved), Hit = solid, Pusher = pusher });
+                    onCollide?.Invoke(new CollisionData { Direction = axis * Math.Sign(move), Moved = axis * moved, TargetPosition = Position + axis * (move - moved), Pusher = pusher });
                     return true;
                 }
                 Position += axis * Math.Sign(move);
@@ -95,7 +93,7 @@ namespace Celeste {
             Add(wallSlideSfx = new SoundSource());
             Add(StateMachine = new StateMachine(23));
             StateMachine.SetCallbacks(StNormal, NormalUpdate);
-            StateMachine.SetCallbacks(StDash, DashUpdate, null, DashBegin);
+            StateMachine.SetCallbacks(StDash, DashUpdate, DashBegin);
         }
 
         public bool DashAttacking => StateMachine.State == StDash;
@@ -117,7 +115,7 @@ namespace Celeste {
             foreach (Trigger t in Scene?.Tracker.GetEntities<Trigger>() ?? new List<Entity>()) {
                 bool inside = !Dead && CollideCheck(t);
                 if (inside && !t.Triggered) { t.Triggered = true; t.OnEnter(this); }
-                else if (!inside && t.Triggered) { t.Triggered = false; t.OnLeave(this); }
+                else if (!inside) t.Triggered = false;
             }
         }
 
@@ -126,7 +124,6 @@ namespace Celeste {
             if (move != 0) Facing = (Facings)move;
             Speed.X = Calc.Approach(Speed.X, move * 90f, 1000f * Engine.DeltaTime);
             if (!OnGround()) Speed.Y = Calc.Approach(Speed.Y, 160f, 900f * Engine.DeltaTime);
-            else if (Input.Jump.Pressed) Speed.Y = -105f;
             return Input.Dash.Pressed && Dashes > 0 ? StDash : StNormal;
         }
 
@@ -225,8 +222,8 @@ namespace Celeste {
 
     public class PlayerCollider : Component {
         public Action<Player> OnCollide;
-        public Collider Collider, FeatherCollider;
-        public PlayerCollider(Action<Player> onCollide, Collider collider = null, Collider featherCollider = null) : base(false, false) { OnCollide = onCollide; Collider = collider; FeatherCollider = featherCollider; }
+        public Collider Collider;
+        public PlayerCollider(Action<Player> onCollide, Collider collider = null, Collider featherCollider = null) : base(false, false) { OnCollide = onCollide; Collider = collider; }
         public bool Check(Player player) {
             if (!Entity.Collidable || !Collide.Check(Collider ?? Entity.Collider, Entity.Position, player.Collider, player.Position)) return false;
             OnCollide?.Invoke(player);
@@ -257,8 +254,7 @@ namespace Celeste {
 
     public class Follower : Component {
         public Leader Leader;
-        public EntityID ParentEntityID;
-        public Follower(EntityID entityID = default) : base(true, false) { ParentEntityID = entityID; }
+        public Follower() : base(true, false) { }
         public override void EntityRemoved(Scene scene) { Leader?.Followers.Remove(this); Leader = null; }
     }
 
@@ -266,7 +262,6 @@ namespace Celeste {
         public bool Triggered;
         public Trigger(EntityData data, Vector2 offset) : base(data.Position + offset) { Collider = new Hitbox(data.Width, data.Height); }
         public virtual void OnEnter(Player player) { }
-        public virtual void OnLeave(Player player) { }
     }
 
     public class Refill : Entity {
@@ -299,7 +294,7 @@ namespace Celeste {
             ID = gid;
             Golden = data.Name == "goldenBerry";
             Collider = new Hitbox(14f, 14f, -7f, -7f);
-            Add(Follower = new Follower(gid));
+            Add(Follower = new Follower());
             Add(sprite = new Sprite(GFX.Game, "collectables/strawberry/"));
             Add(new PlayerCollider(OnPlayer));
         }

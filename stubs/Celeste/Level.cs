@@ -52,7 +52,6 @@ namespace Celeste {
         public string Name;
         public LevelData Level;
         public Vector2 Position;
-        public Vector2[] Nodes;
         public Dictionary<string, object> Values;
         public bool Has(string key) => Values != null && Values.ContainsKey(key);
         public string Attr(string key, string defaultValue = "") => Has(key) ? Val.Str(Values[key]) : defaultValue;
@@ -83,8 +82,7 @@ namespace Celeste {
                     foreach (BinaryPacker.Element en in c.Children) {
                         EntityData d = new EntityData {
                             Name = en.Name, Level = this, ID = en.AttrInt("id"), Position = new Vector2(en.AttrFloat("x"), en.AttrFloat("y")),
-                            Width = en.AttrInt("width"), Height = en.AttrInt("height"), Values = en.Attributes,
-                            Nodes = en.Children.Select(n => new Vector2(n.AttrFloat("x"), n.AttrFloat("y"))).ToArray()
+                            Width = en.AttrInt("width"), Height = en.AttrInt("height"), Values = en.Attributes
                         };
                         if (en.Name == "player") Spawns.Add(Position + d.Position);
                         else (c.Name == "entities" ? Entities : Triggers).Add(d);
@@ -160,8 +158,8 @@ namespace Celeste {
         };
         public Session Session;
         public Camera Camera = new Camera();
-        public bool Frozen, InCutscene, Transitioning;
-        public ParticleSystem ParticlesBG = new ParticleSystem(), ParticlesFG = new ParticleSystem(), Particles = new ParticleSystem();
+        public bool Frozen, InCutscene;
+        public ParticleSystem ParticlesBG = new ParticleSystem();
         public DisplacementRenderer Displacement = new DisplacementRenderer();
         public BackdropRenderer Foreground = new BackdropRenderer(), Background = new BackdropRenderer();
         public VirtualMap<char> SolidsData, BgData;
@@ -272,7 +270,7 @@ namespace Celeste {
 
     public class Autotiler {
         public struct Generated { public TileGrid TileGrid; }
-        private static MTexture tile = new MTexture("tilesets/plain", 8, 8);
+        private static MTexture tile = new MTexture(8, 8);
         public Generated GenerateMap(VirtualMap<char> mapData, bool paddingIgnoreOutOfLevel) {
             TileGrid grid = new TileGrid(mapData.Columns, mapData.Rows);
             for (int x = 0; x < mapData.Columns; x++) for (int y = 0; y < mapData.Rows; y++) if (mapData[x, y] != '0') grid.Tiles[x, y] = tile;
@@ -306,8 +304,6 @@ namespace Celeste {
     public class Backdrop {
         public HashSet<string> Tags = new HashSet<string>();
         public bool Visible = true, ForceVisible;
-        public Vector2 Position, Scroll = Vector2.One;
-        public Color Color = Color.White;
         public virtual void Update(Scene scene) { }
         public virtual void Render(Scene scene) { }
     }
@@ -358,10 +354,10 @@ namespace Celeste {
     }
 
     public static class Input {
-        public static VirtualButton Jump = new VirtualButton(), Dash = new VirtualButton(), Grab = new VirtualButton();
+        public static VirtualButton Dash = new VirtualButton(), Grab = new VirtualButton();
         public static VirtualIntegerAxis MoveX = new VirtualIntegerAxis(), MoveY = new VirtualIntegerAxis();
         public static void Rumble(RumbleStrength strength, RumbleLength length) { }
-        public static void Update() { Jump.Update(); Dash.Update(); Grab.Update(); }
+        public static void Update() { Dash.Update(); Grab.Update(); }
     }
 
     public class Language {

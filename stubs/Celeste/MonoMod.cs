@@ -24,6 +24,5 @@ namespace MonoMod.Utils {
             set { if (Find(name) is FieldInfo f) f.SetValue(target, value); else ((PropertyInfo)Find(name)).SetValue(target, value); }
         }
         public V Get<V>(string name) => (V)this[name];
-        public void Set<V>(string name, V value) => this[name] = value;
     }
 }

@@ -16,12 +16,8 @@ namespace Monocle {
         public static DeviceManager Graphics = new DeviceManager();
         public static Commands Commands = new Commands();
         public static float DeltaTime = 1f / 60f, TimeRate = 1f;
-        private static Scene scene;
+        public static Scene Scene;
         public Device GraphicsDevice => Graphics.GraphicsDevice;
-        public static Scene Scene {
-            get => scene;
-            set { Scene old = scene; scene = value; if (old != value) { old?.End(); value?.Begin(); } }
-        }
     }
 
     public class Scene {
@@ -30,8 +26,6 @@ namespace Monocle {
         public Tracker Tracker;
         public event Action OnEndOfFrame;
         public Scene() { Entities = new EntityList(this); Tracker = new Tracker(this); }
-        public virtual void Begin() { }
-        public virtual void End() { }
         public virtual void Update() {
             TimeActive += Engine.DeltaTime;
             Entities.UpdateLists();
@@ -81,12 +75,12 @@ namespace Monocle {
         public float Height => Collider?.Height ?? 0f;
         public float Left { get => X + (Collider?.Left ?? 0f); set => X = value - (Collider?.Left ?? 0f); }
         public float Top { get => Y + (Collider?.Top ?? 0f); set => Y = value - (Collider?.Top ?? 0f); }
-        public float Right { get => Left + Width; set => Left = value - Width; }
+        public float Right => Left + Width;
         public float Bottom { get => Top + Height; set => Top = value - Height; }
-        public float CenterX { get => Left + Width / 2f; set => Left = value - Width / 2f; }
-        public float CenterY { get => Top + Height / 2f; set => Top = value - Height / 2f; }
-        public Vector2 Center { get => new Vector2(CenterX, CenterY); set { CenterX = value.X; CenterY = value.Y; } }
-        public virtual void Added(Scene scene) { Scene = scene; foreach (Component c in Components.ToArray()) c.EntityAdded(scene); }
+        public float CenterX => Left + Width / 2f;
+        public float CenterY => Top + Height / 2f;
+        public Vector2 Center => new Vector2(CenterX, CenterY);
+        public virtual void Added(Scene scene) => Scene = scene;
         public virtual void Awake(Scene scene) { foreach (Component c in Components.ToArray()) c.EntityAwake(); }
         public virtual void Removed(Scene scene) { foreach (Component c in Components.ToArray()) c.EntityRemoved(scene); Scene = null; }
         public virtual void Update() { foreach (Component c in Components.ToArray()) if (c.Active && c.Entity == this) c.Update(); }
@@ -115,7 +109,6 @@ namespace Monocle {
         public Scene Scene => Entity?.Scene;
         public virtual void Added(Entity entity) => Entity = entity;
         public virtual void Removed(Entity entity) => Entity = null;
-        public virtual void EntityAdded(Scene scene) { }
         public virtual void EntityRemoved(Scene scene) { }
         public virtual void EntityAwake() { }
         public virtual void Update() { }
@@ -142,8 +135,8 @@ namespace Monocle {
 
     [AttributeUsage(AttributeTargets.Method)]
     public class CommandAttribute : Attribute {
-        public string Name, Help;
-        public CommandAttribute(string name, string help) { Name = name; Help = help; }
+        public string Name;
+        public CommandAttribute(string name, string help) { Name = name; }
     }
 
     public class Commands {
@@ -235,9 +228,8 @@ namespace Monocle {
     }
 
     public class MTexture {
-        public string AtlasPath;
         public int Width, Height;
-        public MTexture(string path, int width, int height) { AtlasPath = path; Width = width; Height = height; }
+        public MTexture(int width, int height) { Width = width; Height = height; }
     }
 
     public class Atlas {
@@ -250,7 +242,7 @@ namespace Monocle {
                 if (!textures.TryGetValue(id, out MTexture t)) {
                     string file = Find(id);
                     byte[] b = file == null ? new byte[24] : File.ReadAllBytes(file);
-                    textures[id] = t = new MTexture(id, b[16] << 24 | b[17] << 16 | b[18] << 8 | b[19], b[20] << 24 | b[21] << 16 | b[22] << 8 | b[23]);
+                    textures[id] = t = new MTexture(b[16] << 24 | b[17] << 16 | b[18] << 8 | b[19], b[20] << 24 | b[21] << 16 | b[22] << 8 | b[23]);
                 }
                 return t;
             }
@@ -318,15 +310,14 @@ namespace Monocle {
     public class StateMachine : Component {
         private int state;
         private Func<int>[] updates;
-        private Action[] begins, ends;
+        private Action[] begins;
         public bool Locked;
-        public int PreviousState;
-        public StateMachine(int maxStates = 10) : base(true, false) { updates = new Func<int>[maxStates]; begins = new Action[maxStates]; ends = new Action[maxStates]; }
+        public StateMachine(int maxStates = 10) : base(true, false) { updates = new Func<int>[maxStates]; begins = new Action[maxStates]; }
         public int State {
             get => state;
-            set { if (Locked || state == value) return; PreviousState = state; ends[state]?.Invoke(); state = value; begins[state]?.Invoke(); }
+            set { if (Locked || state == value) return; state = value; begins[state]?.Invoke(); }
         }
-        public void SetCallbacks(int state, Func<int> onUpdate, Func<IEnumerator> coroutine = null, Action begin = null, Action end = null) { updates[state] = onUpdate; begins[state] = begin; ends[state] = end; }
+        public void SetCallbacks(int state, Func<int> onUpdate, Action begin = null) { updates[state] = onUpdate; begins[state] = begin; }
         public override void Update() { if (updates[state] != null) State = updates[state](); }
         public static implicit operator int(StateMachine s) => s.state;
     }
@@ -341,8 +332,7 @@ namespace Monocle {
     public class Coroutine : Component {
         private Stack<IEnumerator> stack = new Stack<IEnumerator>();
         private float wait;
-        public bool Finished, RemoveOnComplete;
-        public Coroutine(IEnumerator functionCall, bool removeOnComplete = true) : base(true, false) { stack.Push(functionCall); RemoveOnComplete = removeOnComplete; }
+        public Coroutine(IEnumerator functionCall) : base(true, false) { stack.Push(functionCall); }
         public override void Update() {
             if ((wait -= Engine.DeltaTime) > 0f) return;
             while (stack.Count > 0) {
@@ -352,8 +342,7 @@ namespace Monocle {
                 if (e.Current is float f) wait = f;
                 return;
             }
-            Finished = true;
-            if (RemoveOnComplete) RemoveSelf();
+            RemoveSelf();
         }
     }
 
@@ -372,7 +361,6 @@ namespace Monocle {
         public bool Check;
         private bool last;
         public bool Pressed => Check && !last;
-        public bool Released => !Check && last;
         public void Update() => last = Check;
     }
 
