@@ -4,12 +4,12 @@ using Microsoft.Xna.Framework;
 using FMOD.Studio;
 
 namespace FMOD {
-    public enum RESULT { OK, ERR_INVALID_HANDLE }
+    public enum RESULT { OK }
 }
 
 namespace FMOD.Studio {
     public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
-    public enum PLAYBACK_STATE { PLAYING, SUSTAINING, STOPPED, STARTING, STOPPING }
+    public enum PLAYBACK_STATE { PLAYING, STOPPED }
 
     public class EventInstance {
         public string Path;

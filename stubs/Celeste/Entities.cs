@@ -16,8 +16,8 @@ namespace Celeste {
     }
 
     public enum Facings { Right = 1, Left = -1 }
-    public enum DashCollisionResults { NormalCollision, Rebound, Bounce, Ignore, NormalOverride }
-    public enum CrystalColor { Blue, Red, Purple, Rainbow }
+    public enum DashCollisionResults { Rebound }
+    public enum CrystalColor { Blue, Red }
 
     public class Platform : Entity {
         public Func<Player, Vector2, DashCollisionResults> OnDashCollide;
@@ -69,7 +69,7 @@ namespace Celeste {
     }
 
     public class Player : Actor {
-        public enum IntroTypes { Transition, Respawn, WalkInRight, WalkInLeft, Jump, WakeUp, Fall, TempleMirrorVoid, None, ThinkForABit }
+        public enum IntroTypes { Transition, Respawn, None }
         public const int StNormal = 0, StDash = 2, StBoost = 4, StLaunch = 7, StSummitLaunch = 10, StDummy = 11;
         public Vector2 Speed, DashDir;
         public bool Dead, OnSafeGround;
@@ -356,10 +356,10 @@ namespace Celeste {
     public class Booster : Entity { public void PlayerReleased() { } public void PlayerDied() { } }
     public class Water : Entity { }
     public class Lookout : Entity { public void StopInteracting() { } }
-    public class Spikes : Entity { public enum Directions { Up, Down, Left, Right } }
+    public class Spikes : Entity { }
 
     public class BirdTutorialGui : Entity {
-        public enum ButtonPrompt { Dash, Jump, Grab, Talk }
+        public enum ButtonPrompt { Grab }
         public bool Open;
         public BirdTutorialGui(Entity entity, Vector2 position, object info, params object[] controls) : base(position) { }
     }

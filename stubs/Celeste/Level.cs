@@ -253,7 +253,7 @@ namespace Celeste {
     }
 
     public class LevelExit : Scene {
-        public enum Mode { SaveAndQuit, GiveUp, Restart, GoldenBerryRestart, Completed, CompletedInterlude }
+        public enum Mode { SaveAndQuit, GiveUp, Completed }
         public Mode ExitMode;
         public Session Session;
         public LevelExit(Mode mode, Session session, HiresSnow snow = null) {
@@ -331,9 +331,9 @@ namespace Celeste {
     public class HiresSnow { }
     public static class Glitch { public static float Value; }
     public static class Tags { public const int Persistent = 1, Global = 2, HUD = 4, PauseUpdate = 8, TransitionUpdate = 16, FrozenUpdate = 32; }
-    public enum AreaMode { Normal, BSide, CSide }
-    public enum RumbleStrength { Light, Medium, Strong, Climb }
-    public enum RumbleLength { Short, Medium, Long, FullSecond }
+    public enum AreaMode { Normal }
+    public enum RumbleStrength { Light }
+    public enum RumbleLength { Medium }
 
     public struct AreaKey {
         public int ID;
