@@ -19,7 +19,6 @@ namespace FMOD.Studio {
         public RESULT start() { Playing = true; Celeste.Audio.Active.Remove(this); Celeste.Audio.Active.Add(this); return RESULT.OK; }
         public RESULT stop(STOP_MODE mode) { Playing = false; Celeste.Audio.Active.Remove(this); return RESULT.OK; }
         public RESULT getTimelinePosition(out int position) { position = (int)(Seconds * 1000); return RESULT.OK; }
-        public RESULT setTimelinePosition(int position) { Seconds = position / 1000.0; return RESULT.OK; }
         public RESULT getPlaybackState(out PLAYBACK_STATE state) { state = Playing ? PLAYBACK_STATE.PLAYING : PLAYBACK_STATE.STOPPED; return RESULT.OK; }
     }
 }

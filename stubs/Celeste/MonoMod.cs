@@ -23,6 +23,5 @@ namespace MonoMod.Utils {
             get => Find(name) is FieldInfo f ? f.GetValue(target) : ((PropertyInfo)Find(name)).GetValue(target);
             set { if (Find(name) is FieldInfo f) f.SetValue(target, value); else ((PropertyInfo)Find(name)).SetValue(target, value); }
         }
-        public V Get<V>(string name) => (V)this[name];
     }
 }

@@ -19,7 +19,7 @@ namespace ZalrotraHelper.Tests
             Level level = Play(Maps.E("ZalrotraHelper/RippleEffect", "'wavelength':30,'speed':160,'rippleWidth':2"));
             RippleEffect effect = Assert.IsType<RippleEffect>(Assert.Single(level.Foreground.Backdrops));
             Host.Step(180);
-            List<RippleEffect.Ripple> ripples = new DynData<RippleEffect>(effect).Get<List<RippleEffect.Ripple>>("ripples");
+            var ripples = (List<RippleEffect.Ripple>)new DynData<RippleEffect>(effect)["ripples"];
             Assert.InRange(ripples.Count, 9, 11);
             Assert.All(ripples, r => Assert.Equal(level.Tracker.GetEntity<Player>().Position, r.start));
             Assert.All(ripples, r => Assert.True(r.InnerRadius() < 320f));

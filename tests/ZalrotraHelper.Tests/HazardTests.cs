@@ -164,7 +164,7 @@ namespace ZalrotraHelper.Tests
             Host.Step();
             Input.Grab.Check = false;
             Host.Step();
-            Assert.Equal(new Vector2(100f, -40f), new DynData<SeaCucumber>(thrown).Get<Vector2>("Speed"));
+            Assert.Equal(new Vector2(100f, -40f), (Vector2)new DynData<SeaCucumber>(thrown)["Speed"]);
             Input.MoveX.Value = -1;
             Input.Dash.Check = true;
             StepUntil(() => dashed.Scene == null, 20);
@@ -254,7 +254,7 @@ namespace ZalrotraHelper.Tests
             StepUntil(() => Get<Player>(level) is Player p && p != player);
             Host.Step();
             Glider spawned = level.Entities.FindAll<Glider>().Find(g => g.Position == new Vector2(120f, 154f));
-            Assert.Equal(!temporary, spawned != null && new DynData<Glider>(spawned).Get<bool>("bubble"));
+            Assert.Equal(!temporary, spawned != null && (bool)new DynData<Glider>(spawned)["bubble"]);
             Assert.Equal(!temporary, Played("event:/zalrotras_toy_box/jellyspawner_spawn"));
         }
 

@@ -99,7 +99,7 @@ namespace ZalrotraHelper.Tests
             Assert.Equal('n', level.SolidsData[5, 20]);
             var s = level.Entities.FindAll<CrystalStaticSpinner>();
             Assert.Equal(new[] { Color.Red, Color.White }, s.Select(x => x.Components.Get<Image>().Color));
-            Assert.Equal(CrystalColor.Red, new DynData<CrystalStaticSpinner>(s[0]).Get<CrystalColor>("color"));
+            Assert.Equal(CrystalColor.Red, new DynData<CrystalStaticSpinner>(s[0])["color"]);
         }
 
         [Fact]
@@ -207,7 +207,7 @@ namespace ZalrotraHelper.Tests
             P.Die(Vector2.Zero);
             Assert.Equal(1, level.Session.Deaths);
             berry.Render();
-            Assert.Equal(new Color(205, 127, 50), new DynData<Strawberry>(berry).Get<Sprite>("sprite").Color);
+            Assert.Equal(new Color(205, 127, 50), ((Sprite)new DynData<Strawberry>(berry)["sprite"]).Color);
         }
 
         [Fact]
@@ -230,11 +230,11 @@ namespace ZalrotraHelper.Tests
             Level level = Play("a", '1', Box("ZalrotraHelper/ColorGradeTrigger", 32, ",'colorGrade':'cold'"), Box("ZalrotraHelper/ColorGradeTrigger", 192, ",'colorGrade':'none','fadeTime':2"));
             var l = new DynData<Level>(level);
             Host.Step();
-            Assert.Equal(("cold", 1f), (level.Session.ColorGrade, l.Get<float>("colorGradeEase")));
+            Assert.Equal(("cold", 1f), (level.Session.ColorGrade, (float)l["colorGradeEase"]));
             Move(200);
             Host.Step(59);
             Assert.Null(level.Session.ColorGrade);
-            Assert.InRange(l.Get<float>("colorGradeEase"), 0.45f, 0.55f);
+            Assert.InRange((float)l["colorGradeEase"], 0.45f, 0.55f);
         }
 
         [Fact]
@@ -273,12 +273,12 @@ namespace ZalrotraHelper.Tests
             m["beatIndex"] = 3;
             m["beatTimer"] = 0.5f;
             Host.Step();
-            EventInstance tape = m.Get<EventInstance>("sfx");
-            Assert.Equal(("event:/tape", true, 0, 0f), (tape.Path, tape.Playing, m.Get<int>("beatIndex"), m.Get<float>("beatTimer")));
+            var tape = (EventInstance)m["sfx"];
+            Assert.Equal(("event:/tape", true, 0, 0f), (tape.Path, tape.Playing, (int)m["beatIndex"], (float)m["beatTimer"]));
             Assert.Equal("event:/game/general/cassette_block_switch_2", Audio.Active.Last().Path);
             Move(200);
             Move(40);
-            Assert.Same(tape, m.Get<EventInstance>("sfx"));
+            Assert.Same(tape, m["sfx"]);
         }
 
         [Fact]
@@ -292,7 +292,7 @@ namespace ZalrotraHelper.Tests
             Assert.Equal(("event:/zalrotras_toy_box/kiss", false), (kiss.Path, music.Playing));
             Host.Step(60);
             Assert.InRange(app.TimeRemaining(), 858690, 858710);
-            kiss.setTimelinePosition(860000);
+            kiss.Seconds = 860;
             Assert.True(app.TimeRemaining() < 0);
             Host.Exit();
             Assert.Equal((false, 859700), (kiss.Playing, app.TimeRemaining()));
