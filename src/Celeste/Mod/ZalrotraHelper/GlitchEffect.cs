@@ -7,26 +7,21 @@ namespace Celeste.Mod.ZalrotraHelper
         public enum Duration
         {
             Short,
-            Medium,
-            Long,
         }
 
-        private static float[] seconds = new float[] { 0.3f, 0.6f, 1.2f };
-        private Duration duration;
         private bool stays;
         private float timer;
         private bool running = false;
 
         public GlitchEffect(Duration duration, bool stays)
         {
-            this.duration = duration;
             this.stays = stays;
             Tag = Tags.Persistent;
         }
 
         public void Invoke()
         {
-            timer = seconds[(int)duration];
+            timer = 0.3f;
             running = true;
         }
 
