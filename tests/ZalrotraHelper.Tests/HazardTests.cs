@@ -34,9 +34,6 @@ namespace ZalrotraHelper.Tests
             Assert.True(done());
         }
 
-        private static Level PlayTwoRooms(string a, string b) => Host.Play(Maps.Map("", new string[0],
-            Maps.Room("a", 0, Maps.E("player", "'x':280,'y':160"), a), Maps.Room("b", 320, b)));
-
         [Theory]
         [InlineData(1.25f, -404.486f)]
         [InlineData(0.25f, -100f)]
@@ -70,9 +67,9 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void OnlyTheClosestHeartStaysAndACarriedOneIsRepairedOnSafeGround()
         {
-            Level level = PlayTwoRooms(E(Heart, "'x':100,'y':150") + "," +
-                E(Heart, "'x':290,'y':150,'defaultHits':1"),
-                E(Heart, "'x':60,'y':150"));
+            Level level = Host.Play(Maps.TwoRooms(new[] { E("player", "'x':280,'y':160"), E(Heart, "'x':100,'y':150"),
+                E(Heart, "'x':290,'y':150,'defaultHits':1") },
+                E(Heart, "'x':60,'y':150")));
             Host.Step();
             HeartOfTheStorm heart = Get<HeartOfTheStorm>(level);
             Assert.Equal(290f, heart.X);
@@ -120,8 +117,8 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void GrenadeCarriedAcrossRoomsThenThrownExplodesOnTheWall()
         {
-            Level level = PlayTwoRooms(E("Zalrotra/Grenade", "'x':290,'y':160"),
-                E("dashBlock", "'x':60,'y':100,'width':16,'height':60") + "," + E(Cucumber, "'x':52,'y':156") + "," + E("glider", "'x':250,'y':160"));
+            Level level = Host.Play(Maps.TwoRooms(new[] { E("player", "'x':280,'y':160"), E("Zalrotra/Grenade", "'x':290,'y':160") },
+                E("dashBlock", "'x':60,'y':100,'width':16,'height':60"), E(Cucumber, "'x':52,'y':156"), E("glider", "'x':250,'y':160")));
             Grenade grenade = Get<Grenade>(level);
             Input.Grab.Check = true;
             Input.MoveX.Value = 1;

@@ -22,6 +22,8 @@ namespace ZalrotraHelper.Tests
         public static MapData Map(string meta, string[] foregrounds, params string[] rooms) =>
             Host.Map(E("Map", meta, E("levels", "", rooms), E("Style", "", E("Foregrounds", "", foregrounds))).Replace('\'', '"'));
 
+        public static MapData TwoRooms(string[] a, params string[] b) => Map("", new string[0], Room("a", 0, a), Room("b", 320, b));
+
         public static MapData OneRoom(params string[] entities) => Map("", new string[0], Room("a", 0, entities.Prepend(Player).ToArray()));
     }
 

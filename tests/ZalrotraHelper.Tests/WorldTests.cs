@@ -24,9 +24,6 @@ namespace ZalrotraHelper.Tests
         private static Level Play(string room, char tile, params string[] e) =>
             Host.Play(Maps.Map("", new string[0], Maps.Room(room, 0, e.Prepend(Maps.Player).ToArray()).Replace(new string('1', 40), new string(tile, 40))));
 
-        private static MapData TwoRooms(string[] a, params string[] b) =>
-            Maps.Map("", new string[0], Maps.Room("a", 0, a.Prepend(Maps.Player).ToArray()), Maps.Room("b", 320, b));
-
         [Fact]
         public void SwitchTouchedChangesTheUniverse()
         {
@@ -69,7 +66,7 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void SolidOverlapSwitchesAfterCooldownAndTransitionReapplies()
         {
-            Level level = Host.Play(TwoRooms(new[] { Pum(), Maps.E("Zalrotra/LiminalSwitch", "'x':200,'y':176,'element':2"), Maps.E("Zalrotra/LiminalSwitch", "'x':120,'y':148,'element':1") },
+            Level level = Host.Play(Maps.TwoRooms(new[] { Maps.Player, Pum(), Maps.E("Zalrotra/LiminalSwitch", "'x':200,'y':176,'element':2"), Maps.E("Zalrotra/LiminalSwitch", "'x':120,'y':148,'element':1") },
                 Maps.E("Zalrotra/LiminalTileMarker", "'x':8,'y':160,'width':8,'height':8,'tiles':'2|k'")));
             Host.Step();
             Assert.Equal(2, Z.Session.universe_id);
@@ -191,7 +188,7 @@ namespace ZalrotraHelper.Tests
         public void GrabbedBerryShieldsADeathAndRechargesInNewRooms()
         {
             Input.Grab.Check = true;
-            Level level = Host.Play(TwoRooms(new[] { Maps.E("ZalrotraHelper/ShieldedGoldenBerry", "'x':40,'y':150,'maxShields':1") }));
+            Level level = Host.Play(Maps.TwoRooms(new[] { Maps.Player, Maps.E("ZalrotraHelper/ShieldedGoldenBerry", "'x':40,'y':150,'maxShields':1") }));
             Host.Step();
             Input.Grab.Check = false;
             ShieldedGoldenBerry berry = level.Entities.FindFirst<ShieldedGoldenBerry>();
@@ -313,7 +310,7 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void TeleportGoesToTheNearestSpawnWithBerries()
         {
-            Level level = Host.Play(TwoRooms(new[] { Maps.E("ZalrotraHelper/ShieldedGoldenBerry", "'x':40,'y':150") },
+            Level level = Host.Play(Maps.TwoRooms(new[] { Maps.Player, Maps.E("ZalrotraHelper/ShieldedGoldenBerry", "'x':40,'y':150") },
                 Maps.E("player", "'x':20,'y':160"), Maps.E("player", "'x':240,'y':160")));
             Host.Step();
             ShieldedGoldenBerry berry = level.Entities.FindFirst<ShieldedGoldenBerry>();
@@ -326,7 +323,7 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void TeleportInPlaceLoadsTheRoomAtTheSameOffset()
         {
-            Level level = Host.Play(TwoRooms(new string[0], Maps.E("Zalrotra/PUDecal", "'x':100,'y':100")));
+            Level level = Host.Play(Maps.TwoRooms(new[] { Maps.Player }, Maps.E("Zalrotra/PUDecal", "'x':100,'y':100")));
             foreach (string room in new[] { "b", "nowhere" })
             {
                 Z.TeleportInPlace(level, P, room);
