@@ -18,9 +18,7 @@ namespace Celeste.Mod.ZalrotraHelper
         public override void EntityAwake()
         {
             player = (Scene as Level).Tracker.GetEntity<Player>();
-            Monocle.Entity ticker = new Monocle.Entity();
-            ticker.Add(new Monocle.Coroutine(Tick()));
-            Scene.Add(ticker);
+            Scene.Add(new Monocle.Entity { new Monocle.Coroutine(Tick()) });
         }
 
         private System.Collections.IEnumerator Tick()
