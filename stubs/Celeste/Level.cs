@@ -125,7 +125,7 @@ namespace Celeste {
         public List<Backdrop> CreateBackdrops(BinaryPacker.Element styles) {
             List<Backdrop> list = new List<Backdrop>();
             foreach (BinaryPacker.Element child in styles?.Children ?? new List<BinaryPacker.Element>()) {
-                Backdrop b = Everest.Events.Level.LoadBackdrop(this, child, styles) ?? (child.Name == "heatwave" ? new HeatWave() : null);
+                Backdrop b = Everest.Events.Level.LoadBackdrop(this, child, styles);
                 if (b == null) continue;
                 foreach (string tag in child.Attr("tag").Split(',', StringSplitOptions.RemoveEmptyEntries)) b.Tags.Add(tag);
                 list.Add(b);
