@@ -67,7 +67,6 @@ namespace Celeste.Mod {
                 Type type = asm.GetTypes().First(t => t.IsSubclassOf(typeof(EverestModule)) && !t.IsAbstract);
                 EverestModule module = (EverestModule)Activator.CreateInstance(type);
                 module.Metadata = meta;
-                type.GetField("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, module);
                 if (module.SessionType != null) module._Session = (EverestModuleSession)Activator.CreateInstance(module.SessionType);
                 string art = Path.Combine(dir, "Graphics", "Atlases", "Gameplay");
                 if (!GFX.Game.Roots.Contains(art)) GFX.Game.Roots.Add(art);

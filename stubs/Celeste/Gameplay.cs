@@ -1,4 +1,4 @@
-// Stand-in for Celeste's DashBlock: a solid that breaks when dashed into.
+// Stand-in for Celeste's DashBlock: a solid that the grenade's blast breaks (the stand-in player's dash doesn't).
 using Microsoft.Xna.Framework;
 
 namespace Celeste {

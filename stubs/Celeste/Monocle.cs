@@ -150,9 +150,11 @@ namespace Monocle {
         public void Run(string line) { string[] p = line.Split(' ', StringSplitOptions.RemoveEmptyEntries); ExecuteCommand(p[0].ToLower(), p.Skip(1).ToArray()); }
         public void ExecuteCommand(string command, string[] args) {
             if (!commands.TryGetValue(command, out MethodInfo m)) { Log("Command '" + command + "' not found"); return; }
-            object[] values = m.GetParameters().Select((p, i) => i < args.Length ? Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)
-                : p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
-            try { m.Invoke(null, values); } catch (TargetInvocationException e) { Log(e.InnerException.Message); }
+            try {
+                object[] values = m.GetParameters().Select((p, i) => i < args.Length ? Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)
+                    : p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+                m.Invoke(null, values);
+            } catch (TargetInvocationException e) { Log(e.InnerException.Message); } catch (Exception e) { Log(e.Message); }
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Celeste's decal placements read from a room's fgdecals and bgdecals.
+// Stand-in for Celeste's decal data: one decal placement (Level.cs reads them from a room's fgdecals and bgdecals).
 using Microsoft.Xna.Framework;
 
 namespace Celeste {

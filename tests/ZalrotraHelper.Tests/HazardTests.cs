@@ -39,12 +39,13 @@ namespace ZalrotraHelper.Tests
         [InlineData(0.25f, -100f)]
         public void HeartBouncesThePlayerThenBreaksAndShowsTheTutorial(float force, float speedX)
         {
-            Level level = Play(E(Heart, $"'x':80,'y':154.5,'bouncesBeforeShatter':1,'tutorial':true,'bounceForceMultiplier':{force}"));
+            Level level = Play(E(Heart, $"'x':80,'y':150.5,'bouncesBeforeShatter':1,'tutorial':true,'bounceForceMultiplier':{force}"));
             HeartOfTheStorm heart = Get<HeartOfTheStorm>(level);
             Player player = Get<Player>(level);
             player.Dashes = 0;
-            Input.MoveX.Value = 1;
+            (player.Position, player.Speed.X, Input.MoveX.Value) = (new Vector2(72, 156), 90f, 1);
             StepUntil(() => heart.bouncesRemaining == 0);
+            Assert.False(player.OnGround());
             Assert.Equal(speedX, player.Speed.X, 0.01f);
             Assert.Equal(-44f * force / MathF.Sqrt(1.04f), player.Speed.Y, 0.01f);
             Assert.Equal(1, player.Dashes);

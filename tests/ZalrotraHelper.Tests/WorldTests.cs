@@ -174,14 +174,15 @@ namespace ZalrotraHelper.Tests
         public void CollectibleRecordsOnceAndFlagsItsGroup()
         {
             const string c = "'groupName':'shells','sprite':'objects/boostRefill/idle','sfx':'event:/shell','bobspin':true,'y':150,";
-            Level level = Play("a", '1', Maps.E("ZalrotraHelper/Collectible", c + "'x':40,'identifier':'blue'"), Maps.E("ZalrotraHelper/Collectible", c + "'x':200,'identifier':'red'"));
+            Level level = Play("a", '1', Maps.E("ZalrotraHelper/Collectible", c + "'x':40,'identifier':'blue'"), Maps.E("ZalrotraHelper/Collectible", c + "'x':200,'identifier':'red'"),
+                Maps.E("ZalrotraHelper/Collectible", "'groupName':'stars','identifier':'gold','x':300,'y':150"));
             Host.Step(2);
             Assert.Equal(new[] { "blue" }, Z.Session.collectibles["shells"]);
             Assert.Equal(new[] { "collectible_shells_blue_collected" }, level.Session.Flags);
             Assert.Equal(2, Audio.Active.Count(e => e.Path == "event:/shell"));
             Assert.NotEqual(0f, level.Entities.FindFirst<Collectible>().sprite.Y);
             Move(200);
-            Assert.Contains("collectible_shells_group_collected", level.Session.Flags);
+            Assert.Equal(new[] { "collectible_shells_blue_collected", "collectible_shells_red_collected", "collectible_shells_group_collected" }, level.Session.Flags);
         }
 
         [Fact]
@@ -329,8 +330,8 @@ namespace ZalrotraHelper.Tests
                 Z.TeleportInPlace(level, P, room);
                 Host.Step();
                 Assert.Equal(("b", new Vector2(360, 160)), (level.Session.Level, P.Position));
+                Assert.NotNull(level.Tracker.GetEntity<PUDecal>());
             }
-            Assert.NotNull(level.Tracker.GetEntity<PUDecal>());
         }
     }
 }

@@ -83,7 +83,7 @@ namespace Celeste.Mod.ZalrotraHelper {
             {
                 foreach (EntityData data in level.Session.MapData.Get(roomname).Entities)
                 {
-                    if (data.Name == entityName)
+                    if (data.Name == entityName && data.Attr("groupName") == group_name)
                     {
                         uniquenames.Add(data.Attr("identifier"));
                     }

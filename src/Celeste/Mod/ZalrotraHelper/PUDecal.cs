@@ -56,7 +56,10 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 current_decal = null;
             }
-            else Scene.Add(current_decal = new Decal(name, Position, Vector2.One, Depth));
+            else
+            {
+                Scene.Add(current_decal = new Decal(name, Position, Vector2.One, Depth));
+            }
         }
     }
 }

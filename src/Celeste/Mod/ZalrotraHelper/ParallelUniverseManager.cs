@@ -293,7 +293,10 @@ namespace Celeste.Mod.ZalrotraHelper
               "5-temple/weird_eye_hole",
             };
             DecalConvert(level, universe_id, textures_by_element, all_textures, ground_textures);
-            level.Tracker.GetEntities<PUDecal>().ForEach(d => ((PUDecal)d).OnUniverseChange(universe_id));
+            foreach (PUDecal decal in level.Tracker.GetEntities<PUDecal>())
+            {
+                decal.OnUniverseChange(universe_id);
+            }
 
             foreach (Backdrop bg in level.Background.Backdrops)
             {
