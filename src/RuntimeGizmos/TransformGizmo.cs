@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Linq;
 using CommandUndoRedo;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace RuntimeGizmos
 {
@@ -65,7 +67,7 @@ namespace RuntimeGizmos
                 if (Input.GetMouseButton(0)) Drag();
                 else EndDrag();
             }
-            else if (Input.GetMouseButtonDown(0) && !BeginDrag())
+            else if (Input.GetMouseButtonDown(0) && !EventSystem.current.IsPointerOverGameObject() && !BeginDrag())
             {
                 Select();
             }
@@ -138,7 +140,7 @@ namespace RuntimeGizmos
 
         void Record(List<Transform> before, bool addCommand)
         {
-            if (addCommand) UndoRedoManager.Insert(new SelectCommand(this, before, new List<Transform>(targets)));
+            if (addCommand && !before.SequenceEqual(targets)) UndoRedoManager.Insert(new SelectCommand(this, before, new List<Transform>(targets)));
         }
 
         Vector3 PivotPoint()
@@ -304,7 +306,9 @@ namespace RuntimeGizmos
                 else
                 {
                     var s = pose.scale;
-                    t.localScale = any ? s * f : new Vector3(drag.axis == Axis.X ? s.x * f : s.x, drag.axis == Axis.Y ? s.y * f : s.y, drag.axis == Axis.Z ? s.z * f : s.z);
+                    // The toy's local axis nearest to the dragged direction.
+                    float x = Mathf.Abs(Vector3.Dot(t.right, dragDir)), y = Mathf.Abs(Vector3.Dot(t.up, dragDir)), z = Mathf.Abs(Vector3.Dot(t.forward, dragDir));
+                    t.localScale = any ? s * f : new Vector3(x >= y && x >= z ? s.x * f : s.x, y > x && y >= z ? s.y * f : s.y, z > x && z > y ? s.z * f : s.z);
                     if (scaleType == ScaleType.FromPointOffset)
                     {
                         var offset = pose.position - dragPivot;
@@ -317,7 +321,7 @@ namespace RuntimeGizmos
         void EndDrag()
         {
             command.End();
-            UndoRedoManager.Insert(command);
+            if (!command.before.SequenceEqual(command.after)) UndoRedoManager.Insert(command);
             command = null;
         }
 

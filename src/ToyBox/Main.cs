@@ -92,15 +92,15 @@ namespace ToyBox
         }
 
         /// <summary>
-        /// Returns null on the run that first creates the models folder. Otherwise it returns every
-        /// .obj below it, sorted by the LastFolder key.
+        /// Returns an empty list on the run that first creates the models folder. Otherwise it returns
+        /// every .obj below it, sorted by the LastFolder key.
         /// </summary>
         public static List<string> FindAllFiles()
         {
             if (!Directory.Exists(ModelsDirPath))
             {
                 Directory.CreateDirectory(ModelsDirPath);
-                return null;
+                return new List<string>();
             }
 
             return Directory.GetFiles(ModelsDirPath, "*.obj", SearchOption.AllDirectories)

@@ -7,6 +7,7 @@ using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
 using Landfall.TABS.UnitPlacement;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -70,7 +71,7 @@ public static class TABSGame
     public static void Boot()
     {
         var canvas = new GameObject("PopupPanelCanvas", typeof(RectTransform), typeof(Canvas));
-        var services = new GameObject("Services");
+        var services = new GameObject("Services", typeof(EventSystem));
         Object.DontDestroyOnLoad(canvas);
         Object.DontDestroyOnLoad(services);
         var states = services.AddComponent<GameStateManager>();

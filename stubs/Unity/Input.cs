@@ -32,6 +32,7 @@ namespace UnityEngine
         public static void Reset()
         {
             held.Clear();
+            mousePosition = default;
             EndFrame();
         }
     }

@@ -32,6 +32,7 @@ namespace UnityEngine.EventSystems
 {
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IDragHandler { void OnDrag(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
 
     public class BaseEventData
     {
@@ -44,7 +45,26 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
     }
 
-    public class EventSystem : MonoBehaviour { }
+    public class EventSystem : MonoBehaviour
+    {
+        public static EventSystem current { get; private set; }
+        GameObject pointerOver; // the UI object under the mouse
+
+        void OnEnable() => current = this;
+
+        public bool IsPointerOverGameObject() => pointerOver;
+
+        // A user's click on a control: the mouse goes down over it for a frame, comes up, and the control is clicked.
+        public void Click<T>(T control) where T : Component, IPointerClickHandler
+        {
+            pointerOver = control.gameObject;
+            Input.Press(KeyCode.Mouse0);
+            Engine.Frame();
+            Input.Release(KeyCode.Mouse0);
+            control.OnPointerClick(new PointerEventData(this));
+            pointerOver = null;
+        }
+    }
 }
 
 namespace UnityEngine.UI
@@ -73,7 +93,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, IPointerClickHandler
     {
         public UnityEvent onClick = new UnityEvent();
 
@@ -83,7 +103,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable
+    public class Toggle : Selectable, IPointerClickHandler
     {
         [SerializeField] bool m_IsOn;
         public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();

@@ -77,11 +77,12 @@ namespace ToyBox.Tests
         }
 
         [Fact]
-        public void ScaleHandleScalesItsAxis()
+        public void GlobalScaleHandleScalesTheTurnedToysNearestAxis()
         {
             ToyWindow.Instance.TypeDropdown.value = (int)TransformType.Scale;
+            toy.rotation = Quaternion.Euler(0, 0, 90);
             Drag(p + Vector3.up * Len * 0.5f, p + Vector3.up * Len);
-            Near(new Vector3(1, 1.5f, 1), toy.localScale);
+            Near(new Vector3(1.5f, 1, 1), toy.localScale);
         }
 
         [Fact]

@@ -35,6 +35,15 @@ namespace ToyBox.Tests
         }
 
         [Fact]
+        public void PluginStartsOnAPluginsFolderWithoutToyBox()
+        {
+            Directory.Delete(Path.Combine(Plugins, "ToyBox"));
+            StartGame();
+            OpenWindow();
+            Assert.True(ToyWindowHandler.Window.activeSelf && Main.ObjFiles.Count == 0);
+        }
+
+        [Fact]
         public void WindowsShowOnlyInBuildStateAndToolboxToggles()
         {
             StartGame();
@@ -67,7 +76,8 @@ namespace ToyBox.Tests
             TABSGame.LoadMap("Other Map");
             Step(2);
             Assert.False(window.activeSelf);
-            Assert.Equal(Main.ToolBoxSprite, ToolboxButton.GetComponent<UnityEngine.UI.Image>().sprite);
+            var original = UnityEngine.Object.FindObjectOfType<Landfall.TABS.BattleUIManager>().transform.GetChild(0);
+            Assert.True(ToolboxButton.transform.parent == original.parent && ToolboxButton.transform.position == original.position - Vector3.up * 62.5f);
         }
 
         [Fact]
@@ -100,18 +110,19 @@ namespace ToyBox.Tests
         {
             AddObj("Cars/truck.obj");
             StartGame();
+            var root = MainCam.instance.m_cameraRootTransform;
+            root.position += new Vector3(3, 0, 2);
             OpenWindow();
             Click(ModelButton("Cars/truck"));
             Step();
 
             var toy = ToyBuilding.Buildings.Single();
-            Assert.True(toy.transform.position.magnitude < 1e-3f);
+            Assert.True(toy.transform.position == new Vector3(3, 0, 2));
             Assert.Equal("Cars/truck.obj", toy.path.Replace('\\', '/'));
             Assert.True(toy.CollidersEnabled && !toy.IsMapLayer && !toy.PhysicsEnabled);
             Assert.Single(toy.Colliders);
             Assert.Equal(toy.transform, ToyWindowHandler.Selected);
 
-            var root = MainCam.instance.m_cameraRootTransform;
             root.rotation = Quaternion.Euler(-30, 0, 0);
             Click(ModelButton("Cars/truck"));
             Step();
@@ -123,8 +134,9 @@ namespace ToyBox.Tests
         {
             StartGame();
             var brush = UnityEngine.Object.FindObjectOfType<UnitPlacementBrush>();
+            MainCam.instance.m_cameraRootTransform.position += Vector3.right;
             Step();
-            Assert.Equal(0f, brush.Cursor.transform.position.y);
+            Assert.True(brush.Cursor.transform.position == Vector3.right);
 
             OpenWindow();
             Step();
@@ -133,7 +145,7 @@ namespace ToyBox.Tests
             UnityEngine.Object.FindObjectOfType<PlacementUI>().SelectUnit("Farmer");
             Step();
             Assert.False(ToyWindowHandler.Window.activeSelf);
-            Assert.Equal(0f, brush.Cursor.transform.position.y);
+            Assert.True(brush.Cursor.transform.position == Vector3.right);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Threading;
 using BepInEx.Bootstrap;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -44,8 +45,7 @@ namespace ToyBox.Tests
         }
 
         protected static void Step(int frames = 1) => TABSGame.Step(frames);
-        protected static void Click(Button button) => button.OnPointerClick(null);
-        protected static void Click(Toggle toggle) => toggle.OnPointerClick(null);
+        protected static void Click<T>(T control) where T : Component, IPointerClickHandler => EventSystem.current.Click(control);
         protected static Button ToolboxButton => UnityEngine.Object.FindObjectsOfType<Button>().First(b => b.GetComponent<Image>()?.sprite == Main.ToolBoxSprite);
 
         protected static void OpenWindow()
