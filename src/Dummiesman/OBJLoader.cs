@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 
 namespace Dummiesman
@@ -17,67 +15,69 @@ namespace Dummiesman
 
         public GameObject Load(string path)
         {
-            var lines = File.ReadAllLines(path);
-            List<Vector3> v = new List<Vector3>(), vn = new List<Vector3>();
-            var vt = new List<Vector2>();
-            var groups = new Dictionary<string, Dictionary<string, List<int[][]>>>();
-            string obj = "default", mat = "default";
-
-            foreach (var line in lines.Select(l => l.Clean()))
+            var (vertices, uvs, normals) = (new List<Vector3>(), new List<Vector2>(), new List<Vector3>());
+            // Per group its distinct (vertex, uv, normal) corners, numbered; per group and material its triangles, fanned out.
+            var corners = new Dictionary<string, Dictionary<(int, int, int), int>>();
+            var triangles = new Dictionary<(string, string), List<int>>();
+            string objectName = "default", materialName = "default";
+            foreach (string line in File.ReadAllLines(path))
             {
-                var p = line.Split(' ');
-                switch (p[0])
+                string[] parts = line.Clean().Split(' ');
+                if (parts[0] == "v" || parts[0] == "vn") (parts[0] == "v" ? vertices : normals).Add(new Vector3(Float(parts[1]), Float(parts[2]), Float(parts[3])));
+                else if (parts[0] == "vt") uvs.Add(new Vector2(Float(parts[1]), parts.Length > 2 ? Float(parts[2]) : 0));
+                else if (parts[0] == "o" || parts[0] == "g") objectName = parts.Length > 1 ? string.Join(" ", parts, 1, parts.Length - 1) : "default";
+                else if (parts[0] == "usemtl") materialName = parts.Length > 1 ? parts[1] : "default";
+                else if (parts[0] == "f")
                 {
-                    case "v": v.Add(new Vector3(F(p[1]), F(p[2]), F(p[3]))); break;
-                    case "vn": vn.Add(new Vector3(F(p[1]), F(p[2]), F(p[3]))); break;
-                    case "vt": vt.Add(new Vector2(F(p[1]), p.Length > 2 ? F(p[2]) : 0)); break;
-                    case "o":
-                    case "g": obj = p.Length > 1 ? string.Join(" ", p.Skip(1)) : "default"; break;
-                    case "usemtl": mat = p.Length > 1 ? p[1] : "default"; break;
-                    case "f":
-                        var key = SplitMode == SplitMode.Object ? obj : SplitMode == SplitMode.Material ? mat : "default";
-                        if (!groups.TryGetValue(key, out var mats)) groups[key] = mats = new Dictionary<string, List<int[][]>>();
-                        if (!mats.TryGetValue(mat, out var faces)) mats[mat] = faces = new List<int[][]>();
-                        faces.Add(p.Skip(1).Select(c => c.Split('/')).Select(c => new[] { Index(c, 0, v.Count), Index(c, 1, vt.Count), Index(c, 2, vn.Count) }).ToArray());
-                        break;
+                    string group = SplitMode == SplitMode.Object ? objectName : SplitMode == SplitMode.Material ? materialName : "default";
+                    if (!corners.ContainsKey(group)) corners[group] = new Dictionary<(int, int, int), int>();
+                    if (!triangles.ContainsKey((group, materialName))) triangles[(group, materialName)] = new List<int>();
+                    for (int i = 2; i < parts.Length - 1; i++)
+                        foreach (string text in new[] { parts[1], parts[i], parts[i + 1] })
+                        {
+                            var corner = (Index(text, 0, vertices.Count), Index(text, 1, uvs.Count), Index(text, 2, normals.Count));
+                            if (!corners[group].ContainsKey(corner)) corners[group][corner] = corners[group].Count;
+                            triangles[(group, materialName)].Add(corners[group][corner]);
+                        }
                 }
             }
-
             var root = new GameObject(Path.GetFileNameWithoutExtension(path));
-            foreach (var (name, mats) in groups)
+            foreach (var group in corners)
             {
-                var corners = new Dictionary<(int, int, int), int>();
-                var tris = mats.Values.Select(faces => faces.SelectMany(f => Enumerable.Range(1, f.Length - 2)
-                    .SelectMany(i => new[] { f[0], f[i], f[i + 1] })).Select(c =>
-                    {
-                        var k = (c[0], c[1], c[2]);
-                        if (!corners.TryGetValue(k, out var n)) corners[k] = n = corners.Count;
-                        return n;
-                    }).ToArray()).ToList();
-
-                var keys = corners.Keys.ToArray();
-                var mesh = new Mesh { name = name, vertices = keys.Select(k => v[k.Item1]).ToArray() };
-                mesh.uv = keys.Select(k => k.Item2 < 0 ? Vector2.zero : vt[k.Item2]).ToArray();
-                for (int i = 0; i < tris.Count; i++) mesh.SetTriangles(tris[i], i);
-                if (keys.All(k => k.Item3 >= 0)) mesh.normals = keys.Select(k => vn[k.Item3]).ToArray();
+                var (meshVertices, meshUvs, meshNormals) = (new List<Vector3>(), new List<Vector2>(), new List<Vector3>());
+                foreach (var (vertex, uv, normal) in group.Value.Keys)
+                {
+                    meshVertices.Add(vertices[vertex]);
+                    meshUvs.Add(uv < 0 ? Vector2.zero : uvs[uv]);
+                    if (normal >= 0) meshNormals.Add(normals[normal]);
+                }
+                var mesh = new Mesh { name = group.Key, vertices = meshVertices.ToArray(), uv = meshUvs.ToArray() };
+                var materials = new List<Material>();
+                foreach (var ((groupName, material), list) in triangles)
+                {
+                    if (groupName != group.Key) continue;
+                    mesh.SetTriangles(list.ToArray(), materials.Count);
+                    materials.Add(new Material(Shader.Find("Standard")) { name = material });
+                }
+                if (meshNormals.Count == meshVertices.Count) mesh.normals = meshNormals.ToArray();
                 else mesh.RecalculateNormals();
-
-                var child = new GameObject(name);
+                var child = new GameObject(group.Key);
                 child.transform.SetParent(root.transform, false);
                 child.AddComponent<MeshFilter>().sharedMesh = mesh;
-                child.AddComponent<MeshRenderer>().sharedMaterials = mats.Keys.Select(m => new Material(Shader.Find("Standard")) { name = m }).ToArray();
+                child.AddComponent<MeshRenderer>().sharedMaterials = materials.ToArray();
             }
             return root;
         }
 
-        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-
-        // 1-based, or negative counting back from the last one read; -1 when absent.
-        static int Index(string[] c, int i, int count)
+        static float Float(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+        // Slot 0, 1 or 2 of a "v/vt/vn" corner: 1-based, or negative counting back; -1 when absent. Past those read throws.
+        static int Index(string corner, int slot, int count)
         {
-            if (c.Length <= i || c[i].Length == 0) return -1;
-            var n = int.Parse(c[i], CultureInfo.InvariantCulture);
-            return n < 0 ? count + n : n - 1;
+            string[] slots = corner.Split('/');
+            if (slots.Length <= slot || slots[slot].Length == 0) return -1;
+            int number = int.Parse(slots[slot], CultureInfo.InvariantCulture);
+            int index = number < 0 ? count + number : number - 1;
+            return index >= 0 && index < count ? index : throw new InvalidDataException($"Face index {number} is out of range.");
         }
     }
 }
