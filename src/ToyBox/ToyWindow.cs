@@ -236,7 +236,7 @@ namespace ToyBox
 			for (int i = 0; i < this.ButtonListParent.childCount; i++)
 			{
 				GameObject go = this.ButtonListParent.GetChild(i).gameObject;
-				string listItem = go.GetComponentInChildren<TextMeshProUGUI>().text;
+				string listItem = go.GetComponentInChildren<TextMeshProUGUI>(true).text;
 				go.SetActive(listItem.IndexOf(this.SearchField.text, StringComparison.OrdinalIgnoreCase) >= 0);
 			}
 		}

@@ -115,6 +115,7 @@ namespace ToyBox
 			Watcher.Filter = "*.obj";
 			Watcher.Created += FileChangedEvent;
 			Watcher.Deleted += FileChangedEvent;
+			Watcher.Renamed += FileChangedEvent;
 		}
 
 		private void FindSavedMaps()
@@ -147,7 +148,7 @@ namespace ToyBox
 		{
 			var panel = WindowSaves.GetComponentInChildren<VerticalLayoutGroup>(true).transform;
 			var newButton = Instantiate(Main.ButtonObject, panel);
-			newButton.GetComponentInChildren<TextMeshProUGUI>().text = Path.GetFileNameWithoutExtension(path);
+			newButton.GetComponentInChildren<TextMeshProUGUI>(true).text = Path.GetFileNameWithoutExtension(path);
 			newButton.GetComponent<Button>().onClick.AddListener(() => LoadButtonClick(path));
 		}
 
@@ -166,9 +167,12 @@ namespace ToyBox
 			}
 
 			string json = "";
+			ToyLayout layout;
 			try
 			{
 				json = File.ReadAllText(path);
+				layout = JsonConvert.DeserializeObject<ToyLayout>(json);
+				if (layout.toys == null) throw new InvalidDataException("No toys in " + path);
 			}
 			catch (Exception e)
 			{
@@ -177,8 +181,6 @@ namespace ToyBox
 				loadingMap = false;
 				return;
 			}
-
-			var layout = JsonConvert.DeserializeObject<ToyLayout>(json);
 
 			foreach (var serialToy in layout.toys)
 			{
@@ -290,7 +292,7 @@ namespace ToyBox
 			for (int i = 0; i < panel.childCount; i++)
 			{
 				var obj = panel.GetChild(i).gameObject;
-				if (removedNames.Contains(obj.GetComponentInChildren<TextMeshProUGUI>().text))
+				if (removedNames.Contains(obj.GetComponentInChildren<TextMeshProUGUI>(true).text))
 				{
 					Destroy(obj);
 				}
@@ -484,7 +486,7 @@ namespace ToyBox
 		{
 			var panel = Window.GetComponentInChildren<VerticalLayoutGroup>(true).transform;
 			var newButton = Instantiate(Main.ButtonObject, panel);
-			newButton.GetComponentInChildren<TextMeshProUGUI>().text = Main.LastFolder(path);
+			newButton.GetComponentInChildren<TextMeshProUGUI>(true).text = Main.LastFolder(path);
 			newButton.GetComponent<Button>().onClick.AddListener(() => ButtonClick(path));
 		}
 
@@ -528,8 +530,8 @@ namespace ToyBox
 		{
 			if (Selected)
 			{
+				Destroy(Selected.gameObject);
 				TGizmo.ClearTargets(true);
-				Destroy(Selected);
 			}
 
 			var camRoot = MainCam.instance.m_cameraRootTransform;

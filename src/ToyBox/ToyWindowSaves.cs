@@ -57,7 +57,7 @@ namespace ToyBox
                 GameObject button = ButtonListParent.GetChild(i).gameObject;
                 // Every child of ButtonListParent must carry a TextMeshProUGUI label. The first
                 // one found is used.
-                string buttonText = button.GetComponentInChildren<TextMeshProUGUI>().text;
+                string buttonText = button.GetComponentInChildren<TextMeshProUGUI>(true).text;
                 // Matching is case-insensitive, and an empty search text matches every button, so
                 // clearing the field shows the whole list again.
                 button.SetActive((buttonText.IndexOf(SearchField.text, StringComparison.OrdinalIgnoreCase) >= 0));

@@ -112,11 +112,12 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            // As in Unity: the object itself always, its children only when active unless asked.
+            // As in Unity: only objects active in the hierarchy, the object itself included, unless asked.
             void Walk(GameObject g)
             {
+                if (!includeInactive && !g.activeInHierarchy) return;
                 list.AddRange(g.components.OfType<T>());
-                foreach (var c in g.transform.children) if (includeInactive || c.gameObject.activeSelf) Walk(c.gameObject);
+                foreach (var c in g.transform.children) Walk(c.gameObject);
             }
             Walk(this);
             return list.ToArray();

@@ -89,6 +89,7 @@ namespace ToyBox.Tests
             File.WriteAllText(Path.Combine(Plugins, "ToyBoxSaves", "Test Map", "Crates.toyl"), "{}");
             File.WriteAllText(Path.Combine(Plugins, "ToyBoxSaves", "Test Map", "Town.toyl"), "{}");
             StartGame();
+            OpenWindow();
             var list = ToyWindow.Instance.ButtonListParent;
             var saves = ToyWindowSaves.Instance.ButtonListParent;
             Assert.Equal(new[] { "Cars/truck", "Props/crate" }, Labels(list));
@@ -99,6 +100,8 @@ namespace ToyBox.Tests
             Assert.Equal(new[] { "Crates" }, Labels(saves));
 
             ToyWindow.Instance.SearchField.text = "";
+            ToyWindowSaves.Instance.SearchField.text = "";
+            Assert.Equal(new[] { "Crates", "Town" }, Labels(saves).OrderBy(l => l));
             var barrel = AddObj("Props/barrel.obj");
             Assert.True(StepUntil(() => Labels(list).Contains("Props/barrel")));
             File.Delete(barrel);
@@ -127,6 +130,7 @@ namespace ToyBox.Tests
             Click(ModelButton("Cars/truck"));
             Step();
             Assert.True(root.position + root.forward == ToyWindowHandler.Selected.position);
+            Assert.Equal(ToyWindowHandler.Selected, ToyBuilding.Buildings.Single().transform);
         }
 
         [Fact]

@@ -88,6 +88,10 @@ namespace ToyBox.Tests
             File.Delete(Path.Combine(Plugins, "ToyBoxSaves", "Test Map", "Base.toyl"));
             Click(Layout("Base"));
             Assert.Equal(("Error when loading!", Color.red), Log);
+            Saves.ClearLog();
+            File.WriteAllText(Path.Combine(Plugins, "ToyBoxSaves", "Test Map", "Base.toyl"), "{}");
+            Click(Layout("Base"));
+            Assert.Equal(("Error when loading!", Color.red), Log);
         }
 
         static string[] Nodes() => Object.FindObjectsOfType<SphereCollider>()
