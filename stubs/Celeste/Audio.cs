@@ -13,11 +13,12 @@ namespace FMOD.Studio {
 
     public class EventInstance {
         public string Path;
-        public bool Playing;
+        public bool Playing, Released;
         public double Seconds;
         public EventInstance(string path) { Path = path; }
         public RESULT start() { Playing = true; Celeste.Audio.Active.Remove(this); Celeste.Audio.Active.Add(this); return RESULT.OK; }
         public RESULT stop(STOP_MODE mode) { Playing = false; Celeste.Audio.Active.Remove(this); return RESULT.OK; }
+        public RESULT release() { Released = true; return RESULT.OK; }
         public RESULT getTimelinePosition(out int position) { position = (int)(Seconds * 1000); return RESULT.OK; }
         public RESULT getPlaybackState(out PLAYBACK_STATE state) { state = Playing ? PLAYBACK_STATE.PLAYING : PLAYBACK_STATE.STOPPED; return RESULT.OK; }
     }
@@ -35,6 +36,7 @@ namespace Celeste {
             CurrentMusicEventInstance = startPlaying ? Play(path) : CreateInstance(path);
             return true;
         }
+        public static void Stop(EventInstance instance, bool allowFadeOut = true) { instance?.stop(allowFadeOut ? STOP_MODE.ALLOWFADEOUT : STOP_MODE.IMMEDIATE); instance?.release(); }
         public static void BusStopAll(string path, bool immediate = false) { foreach (EventInstance e in Active.ToArray()) if (e != CurrentMusicEventInstance) e.stop(STOP_MODE.IMMEDIATE); }
         public static void Update(float seconds) { foreach (EventInstance e in Active) e.Seconds += seconds; }
     }

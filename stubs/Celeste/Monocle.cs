@@ -371,6 +371,7 @@ namespace Monocle {
     public class VirtualRenderTarget {
         public int Width, Height;
         public bool IsDisposed;
+        public void Dispose() => IsDisposed = true;
         public Rectangle Bounds => new Rectangle(0, 0, Width, Height);
     }
 

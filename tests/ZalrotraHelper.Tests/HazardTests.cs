@@ -69,7 +69,7 @@ namespace ZalrotraHelper.Tests
         public void OnlyTheClosestHeartStaysAndACarriedOneIsRepairedOnSafeGround()
         {
             Level level = Host.Play(Maps.TwoRooms(new[] { E("player", "'x':280,'y':160"), E(Heart, "'x':100,'y':150"),
-                E(Heart, "'x':290,'y':150,'defaultHits':1") },
+                E(Heart, "'x':290,'y':150,'defaultHits':1"), E(Heart, "'x':200,'y':150,'defaultHits':1,'canHold':false,'alwaysSpawn':true") },
                 E(Heart, "'x':60,'y':150")));
             Host.Step();
             HeartOfTheStorm heart = Get<HeartOfTheStorm>(level);
@@ -78,6 +78,7 @@ namespace ZalrotraHelper.Tests
             Input.Grab.Check = true;
             Host.Step(2);
             Assert.Equal(2, heart.bouncesRemaining);
+            Assert.Equal(1, level.Entities.FindAll<HeartOfTheStorm>().Single(h => h.Hold == null).bouncesRemaining);
             Assert.True(Played("event:/zalrotras_toy_box/bubble_restore"));
             Input.MoveX.Value = 1;
             StepUntil(() => level.Session.Level == "b");

@@ -29,7 +29,7 @@ namespace ZalrotraHelper.Tests
         {
             string bg(int n) => Maps.E("ZalrotraHelper/BubbleEffect", $"'tag':'p_universe_{n}'");
             string decal(string t) => Maps.E("decal", $"'x':10,'y':10,'texture':'{t}.png'");
-            string room = Maps.Room("a", 0, Maps.Player, Pum(",'entity_data':'Collectible|2|false,Refill|1|false,CrystalStaticSpinner|2|true'"),
+            string room = Maps.Room("a", 0, Maps.Player, Pum(",'entity_data':'Collectible|2|false,Refill|3;1|false,CrystalStaticSpinner|2|true'"),
                 Maps.E("Zalrotra/LiminalSwitch", "'x':40,'y':148,'element':1"), Maps.E("Zalrotra/LiminalSwitch", "'x':200,'y':148,'element':2"),
                 Maps.E("Zalrotra/LiminalTileMarker", "'x':64,'y':160,'width':16,'height':8,'tiles':'1|0,2|k'"),
                 Maps.E("Zalrotra/LiminalTileMarker", "'x':96,'y':160,'width':8,'height':8,'tiles':'2|k'"),
@@ -157,7 +157,8 @@ namespace ZalrotraHelper.Tests
         [Fact]
         public void PumCommandsWithoutAManagerUntilPumAdd()
         {
-            Level level = Play("a", '1');
+            Level level = Play("a", '1', Maps.E("Zalrotra/LiminalSwitch", "'x':200,'y':148,'element':1"));
+            level.Entities.FindFirst<LiminalSwitch>().Render();
             Host.Run("pum_room_random ab");
             string t = Tiles(level, 21);
             Assert.Equal("ab", Kinds(t));
@@ -168,6 +169,8 @@ namespace ZalrotraHelper.Tests
             Host.Run("pum_room_set y");
             Host.Run("pum_reset_room");
             Assert.Equal(t, Tiles(level, 21));
+            Move(200);
+            Assert.Equal(1, Z.Session.universe_id);
         }
 
         [Fact]
@@ -179,7 +182,7 @@ namespace ZalrotraHelper.Tests
             Host.Step(2);
             Assert.Equal(new[] { "blue" }, Z.Session.collectibles["shells"]);
             Assert.Equal(new[] { "collectible_shells_blue_collected" }, level.Session.Flags);
-            Assert.Equal(2, Audio.Active.Count(e => e.Path == "event:/shell"));
+            Assert.Equal(1, Audio.Active.Count(e => e.Path == "event:/shell"));
             Assert.NotEqual(0f, level.Entities.FindFirst<Collectible>().sprite.Y);
             Move(200);
             Assert.Equal(new[] { "collectible_shells_blue_collected", "collectible_shells_red_collected", "collectible_shells_group_collected" }, level.Session.Flags);
@@ -270,8 +273,11 @@ namespace ZalrotraHelper.Tests
             var m = new DynData<CassetteBlockManager>(level.Tracker.GetEntity<CassetteBlockManager>());
             m["beatIndex"] = 3;
             m["beatTimer"] = 0.5f;
+            EventInstance music = Audio.Play("event:/cassette");
+            m["sfx"] = music;
             Host.Step();
             var tape = (EventInstance)m["sfx"];
+            Assert.Equal((false, true), (music.Playing, music.Released));
             Assert.Equal(("event:/tape", true, 0, 0f), (tape.Path, tape.Playing, (int)m["beatIndex"], (float)m["beatTimer"]));
             Assert.Equal("event:/game/general/cassette_block_switch_2", Audio.Active.Last().Path);
             Move(200);

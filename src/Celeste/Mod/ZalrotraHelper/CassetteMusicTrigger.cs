@@ -51,7 +51,8 @@ namespace Celeste.Mod.ZalrotraHelper {
             {
                 //get our music event instance
                 FMOD.Studio.EventInstance musicEvent = Celeste.Audio.CreateInstance(music);
-                //replace the field value with it
+                //stop and free the one playing, then replace the field value with it
+                Audio.Stop((FMOD.Studio.EventInstance)fieldSFX.GetValue(manager));
                 fieldSFX?.SetValue(manager, musicEvent);
                 //start up our event
                 ((FMOD.Studio.EventInstance)fieldSFX.GetValue(manager))?.start();

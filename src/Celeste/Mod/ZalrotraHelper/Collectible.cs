@@ -68,11 +68,10 @@ namespace Celeste.Mod.ZalrotraHelper {
 
         public virtual void OnPlayer(Player obj)
         {
-            if (!collected)
+            if (!collected && Collect())
             {
-                Collect();
+                PlaySFX();
             }
-            PlaySFX();
         }
 
         private int CollectiblesOfThisInMap(Level level)

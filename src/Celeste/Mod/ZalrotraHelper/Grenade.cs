@@ -249,6 +249,7 @@ namespace Celeste.Mod.ZalrotraHelper
         {
             if (!forceExplode && !armed)
                 return;
+            armed = false;
 
             // Blast effects need the scene, so RemoveSelf must come last.
             explodeOnPlatforms();

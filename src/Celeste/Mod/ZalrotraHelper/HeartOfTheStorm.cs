@@ -129,7 +129,7 @@ public partial class HeartOfTheStorm : Actor
             this.playerInReleasedHeart = false;
         }
         this.bounceImmunityDelay -= Engine.DeltaTime;
-        if (this.player != null && this.player.OnGround() && this.player.OnSafeGround && this.player.Holding == this.Hold)
+        if (this.player != null && this.player.OnGround() && this.player.OnSafeGround && this.Hold != null && this.player.Holding == this.Hold)
         {
             if (this.bouncesRemaining != this.maxBouncesBeforeShatter)
             {
@@ -171,7 +171,7 @@ public partial class HeartOfTheStorm : Actor
                 }
             }
         }
-        if (base.OnGround())
+        if (base.OnGround() && this.Speed.Y >= 0f)
         {
             this.Speed.Y = 0f;
         }
@@ -239,7 +239,7 @@ public partial class HeartOfTheStorm : Actor
             this.Speed.Y = -300f;
             Audio.Play("event:/game/general/assist_screenbottom", this.Position);
         }
-        else if (base.Top > (float)level.Bounds.Bottom)
+        else if (base.Top > (float)level.Bounds.Bottom && !this.breaking)
         {
             Heartbreak(Vector2.Zero);
         }
@@ -248,13 +248,17 @@ public partial class HeartOfTheStorm : Actor
             base.MoveH(32f * Engine.DeltaTime, null, null);
         }
         this.Hold?.CheckAgainstColliders();
+        if (this.hitSeeker != null && !this.hitSeeker.Check(this.Hold))
+        {
+            this.hitSeeker = null;
+        }
         base.CollideAll<TouchSwitch>().ForEach(delegate(Entity s)
         {
             ((TouchSwitch)s).TurnOn();
         });
         if (this.bouncesRemaining > 0)
         {
-            if (base.Scene.OnInterval(0.16f - bouncesRemaining / maxBouncesBeforeShatter * 0.08f))
+            if (base.Scene.OnInterval(0.16f - (float)bouncesRemaining / maxBouncesBeforeShatter * 0.08f))
             {
                 Vector2 position = this.Position + Calc.AngleToVector(Calc.NextAngle(Calc.Random), 3f);
                 base.SceneAs<Level>().ParticlesBG.Emit(TouchSwitch.P_FireWhite, position);
@@ -514,7 +518,7 @@ public partial class HeartOfTheStorm : Actor
         if (!this.breaking)
         {
             UpdateHeartImage();
-            if (!small && player != null && player?.Holding == Hold)
+            if (!small && player != null && Hold != null && player?.Holding == Hold)
             {
                 if (restoringSFX != null)
                 {

@@ -109,9 +109,10 @@ namespace Celeste.Mod.ZalrotraHelper
 
         public Color GetColor()
         {
-            // Needs a tracked ParallelUniverseManager whose switch_colors has an entry for
-            // element; this is called on every render.
-            return SceneAs<Level>().Tracker.GetEntity<ParallelUniverseManager>().switch_colors[element];
+            // The tracked ParallelUniverseManager's switch_colors entry for element, or white when
+            // there is no manager or no entry; this is called on every render.
+            ParallelUniverseManager manager = SceneAs<Level>().Tracker.GetEntity<ParallelUniverseManager>();
+            return manager != null && element < manager.switch_colors.Count ? manager.switch_colors[element] : Color.White;
         }
 
        

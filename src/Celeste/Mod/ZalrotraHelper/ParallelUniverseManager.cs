@@ -96,7 +96,7 @@ namespace Celeste.Mod.ZalrotraHelper
                 string entity_name = components[0];
 
                 var initial_list = new List<int>();
-                foreach (string element in components[1].Split('|'))
+                foreach (string element in components[1].Split(';'))
                 {
                     initial_list.Add(int.Parse(element));
                 }
@@ -317,7 +317,7 @@ namespace Celeste.Mod.ZalrotraHelper
                 }
             }
 
-            SpinnerColorConvert(level, switch_colors[universe_id]);
+            if (universe_id < switch_colors.Count) SpinnerColorConvert(level, switch_colors[universe_id]);
 
             ZalrotraHelper.Session.universe_id = universe_id;
 
@@ -691,7 +691,7 @@ namespace Celeste.Mod.ZalrotraHelper
                 for (int axis2 = -1; axis2 < modify_bounds.Height + 1; axis2++)
                 {
                     bg_tile_view[axis1, axis2] = level.SolidsData[axis1 +
-                                level.LevelSolidOffset.X, axis2 + level.LevelSolidOffset.Y];
+                                modify_bounds.X, axis2 + modify_bounds.Y];
                 }
             }
             VirtualMap<bool> prod = new VirtualMap<bool>(modify_bounds.Width + 2,

@@ -76,7 +76,7 @@ namespace Celeste.Mod.ZalrotraHelper
         {
             base.Update();
 
-            if (OnGround())
+            if (OnGround() && Speed.Y >= 0f)
             {
                 Speed.Y = 0;
             }
@@ -106,6 +106,10 @@ namespace Celeste.Mod.ZalrotraHelper
             }
 
             holdable.CheckAgainstColliders();
+            if (hitSeeker != null && !hitSeeker.Check(holdable))
+            {
+                hitSeeker = null;
+            }
 
             CollideAll<TouchSwitch>().ForEach(s => ((TouchSwitch)s).TurnOn());
         }

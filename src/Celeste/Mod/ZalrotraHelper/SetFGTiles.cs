@@ -1,5 +1,6 @@
 using Microsoft.Xna.Framework;
 using Monocle;
+using System.Linq;
 using Celeste;
 using Celeste.Mod.Entities;
 using Microsoft.Xna.Framework.Graphics;
@@ -16,8 +17,9 @@ namespace Celeste.Mod.ZalrotraHelper
 
         public SetFGTiles(EntityData data, Vector2 offset) : base(data, offset)
         {
-            tileId = data.Attr("tileId", "").ToCharArray()[0];
-            used = false;
+            tileId = data.Attr("tileId", "").FirstOrDefault();
+            // Without a tile id there is nothing to set, as with the pum_room_set command.
+            used = tileId == default(char);
             glitch = data.Bool("glitch", true);
         }
 

@@ -148,7 +148,7 @@ namespace Celeste.Mod.ZalrotraHelper {
 
             //self is our Player
             Follower berryFollower = player.Leader.Followers.Find(x => x.Entity.GetType() == typeof(ShieldedGoldenBerry));//we search for our golden berry among the followers (berries)
-            if (berryFollower != null && ((ShieldedGoldenBerry)berryFollower.Entity).IsShielded()) {//if the berry shield is up, then...
+            if (berryFollower != null && ((ShieldedGoldenBerry)berryFollower.Entity).IsShielded() && (evenIfInvincible || !SaveData.Instance.Assists.Invincible)) {//if the berry shield is up, then...
                 ShieldedGoldenBerry berry = (ShieldedGoldenBerry)berryFollower.Entity;//we cast it back to our object
                 berry.RemoveShield();//we pop the shield, so it doesn't loop
                 Level level = player.Scene as Level;
@@ -172,6 +172,11 @@ namespace Celeste.Mod.ZalrotraHelper {
             rooms_seen = new List<String>();
         }
 
+
+        public override void Removed(Scene scene) {
+            base.Removed(scene);
+            shieldVisual.Dispose();
+        }
 
         public override void Update() {
             base.Update();

@@ -112,10 +112,16 @@ namespace Celeste.Mod.ZalrotraHelper {
         {
             Level level = player.SceneAs<Level>();
             if (level == null)
+            {
+                orig(player);
                 return;
+            }
             CassetteBlockManager beatManager = level.Tracker.GetEntity<CassetteBlockManager>();
             if (beatManager == null)
+            {
+                orig(player);
                 return;
+            }
             int beatsPerTick = (int)ZalrotraHelper.getFieldValue(beatManager, "beatsPerTick");
             int ticksPerSwap = (int)ZalrotraHelper.getFieldValue(beatManager, "ticksPerSwap");
             ZalrotraHelper.setObjectField(beatManager, "beatIndex", beatsPerTick + ticksPerSwap - 1);

@@ -88,7 +88,7 @@ namespace Celeste.Mod.ZalrotraHelper{
 
             ents[0].force_randomisation_time = time;
             ents[0].force_randomisation_chance = chance;
-            ents[0].forced_fg_tiles = tiles.ToCharArray();
+            ents[0].forced_fg_tiles = tiles?.ToCharArray();
         }
 
         [Command("pum_refresh", "Gets the current tile data.")]
