@@ -1,4 +1,4 @@
-// Stand-in for Celeste's Audio and FMOD Studio: event instances that know their event, whether they play and their timeline position; no sound.
+// Stand-in for Celeste's Audio and FMOD Studio: event instances that know their event, whether they play or were released, and their timeline position; no sound.
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using FMOD.Studio;
