@@ -16,7 +16,7 @@ namespace ToyBox
 	{
 		static bool Prefix(UnitPlacementBrush __instance)
 		{
-			if ((bool)ToyWindowHandler.Window && ToyWindowHandler.Window.activeSelf)
+			if (ToyWindowHandler.Window && ToyWindowHandler.Window.activeSelf)
 			{
 				__instance.Cursor.transform.position = new Vector3(0f, -1000f, 0f);
 				return false;
@@ -30,7 +30,7 @@ namespace ToyBox
 	{
 		static void Prefix()
 		{
-			if ((bool)ToyWindowHandler.Window && ToyWindowHandler.Window.activeSelf)
+			if (ToyWindowHandler.Window && ToyWindowHandler.Window.activeSelf)
 			{
 				ToyWindowHandler.Instance.windowEnabled = false;
 			}

@@ -139,7 +139,7 @@ namespace ToyBox
             {
                 // Map layer puts the colliders on layer 9. Off puts them back on the default layer
                 // 0.
-                col.gameObject.layer = enable == true ? 9 : 0;
+                col.gameObject.layer = enable ? 9 : 0;
             }
             if (enable)
             {
@@ -152,7 +152,7 @@ namespace ToyBox
         {
             if (Colliders == null)
                 return;
-            if (enable == false)
+            if (!enable)
             {
                 IsMapLayer = false;
                 PhysicsEnabled = false;

@@ -185,17 +185,15 @@ namespace ToyBox
 			};
 			this.allInputFields = (from f in base.GetComponentsInChildren<TMP_InputField>()
 			where f != this.SearchField
-			select f).ToArray<TMP_InputField>();
-			TMP_InputField[] array = this.allInputFields;
-			for (int i = 0; i < array.Length; i++)
+			select f).ToArray();
+			foreach (TMP_InputField input in this.allInputFields)
 			{
-				TMP_InputField input = array[i];
 				input.onEndEdit.AddListener(delegate(string str)
 				{
 					this.ChangeTransform(input);
 				});
 			}
-			this.SearchField.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<string>(SearchBarChanged));
+			this.SearchField.onValueChanged.AddListener(SearchBarChanged);
 			this.SearchField.onFocusSelectAll = true;
 			this.SearchField.onSelect.AddListener(delegate(string value)
 			{
@@ -206,16 +204,16 @@ namespace ToyBox
 				UIScreenInputBlocker.DoBlockInput(false);
 			});
 			// This basically calls the ToggleColliderGeneration function with the bool provided by the toggle whenever the toggle state is changed
-			this.CollidersToggle.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<bool>(ToggleColliderGeneration));
+			this.CollidersToggle.onValueChanged.AddListener(ToggleColliderGeneration);
 			// This basically calls the ToggleNavmeshAffection function with the bool provided by the toggle whenever the toggle state is changed
-			this.AffectPathfindingToggle.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<bool>(ToggleNavmeshAffection));
-			this.EnablePhysics.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<bool>(ToggleEnablePhysics));
-			this.NodesVisibilityButton.onClick.AddListener(new UnityEngine.Events.UnityAction(ToggleNodesVisibility));
-			this.BakePathfindingButton.onClick.AddListener(new UnityEngine.Events.UnityAction(BakePathfinding));
+			this.AffectPathfindingToggle.onValueChanged.AddListener(ToggleNavmeshAffection);
+			this.EnablePhysics.onValueChanged.AddListener(ToggleEnablePhysics);
+			this.NodesVisibilityButton.onClick.AddListener(ToggleNodesVisibility);
+			this.BakePathfindingButton.onClick.AddListener(BakePathfinding);
 			// These basically call their respective functions with the value of the dropdown (an int) whenever the dropdown value is changed
-			this.SpaceDropdown.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<int>(SpaceChange));
-			this.PointDropdown.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<int>(PointChange));
-			this.TypeDropdown.onValueChanged.AddListener(new UnityEngine.Events.UnityAction<int>(TypeChange));
+			this.SpaceDropdown.onValueChanged.AddListener(SpaceChange);
+			this.PointDropdown.onValueChanged.AddListener(PointChange);
+			this.TypeDropdown.onValueChanged.AddListener(TypeChange);
 			this.UndoButton.onClick.AddListener(delegate()
 			{
 				CommandUndoRedo.UndoRedoManager.Undo();
@@ -224,8 +222,8 @@ namespace ToyBox
 			{
 				CommandUndoRedo.UndoRedoManager.Redo();
 			});
-			this.DestroyButton.onClick.AddListener(new UnityEngine.Events.UnityAction(DestroyButtonClick));
-			this.DuplicateButton.onClick.AddListener(new UnityEngine.Events.UnityAction(DuplicateButtonClick));
+			this.DestroyButton.onClick.AddListener(DestroyButtonClick);
+			this.DuplicateButton.onClick.AddListener(DuplicateButtonClick);
 			// Starts with the physics toggle switched off
 			this.EnablePhysics.isOn = false;
 		}
@@ -256,7 +254,6 @@ namespace ToyBox
 				newScript._physicsEnabled = currentScript.PhysicsEnabled;
 				ToyWindowHandler.TGizmo.ClearTargets(true);
 				ToyWindowHandler.TGizmo.AddTarget(newGameObject.transform, true);
-			
 			}
 		}
 
@@ -288,11 +285,11 @@ namespace ToyBox
 				this.AffectPathfindingToggle.isOn = script.IsMapLayer;
 				this.EnablePhysics.isOn = script.PhysicsEnabled;
 			}
-			else if (!ToyWindowHandler.Selected)
+			else
 			{
 				foreach (TMP_InputField inputField in this.allInputFields)
 				{
-					inputField.text = string.Empty + 0;
+					inputField.text = "0";
 				}
 			}
 		}
@@ -315,7 +312,7 @@ namespace ToyBox
 		public void ToggleColliderGeneration(bool enable)
 		{
 			ToyBuilding component;
-			if (ToyWindowHandler.Selected && (ToyWindowHandler.Selected != null && ToyWindowHandler.Selected.TryGetComponent<ToyBuilding>(out component)))
+			if (ToyWindowHandler.Selected && ToyWindowHandler.Selected.TryGetComponent<ToyBuilding>(out component))
 			{
 				if (!enable)
 					component.PhysicsEnabled = false;
@@ -327,7 +324,7 @@ namespace ToyBox
 		public void ToggleNavmeshAffection(bool enable)
 		{
 			ToyBuilding component;
-			if (ToyWindowHandler.Selected && (ToyWindowHandler.Selected != null && ToyWindowHandler.Selected.TryGetComponent<ToyBuilding>(out component)))
+			if (ToyWindowHandler.Selected && ToyWindowHandler.Selected.TryGetComponent<ToyBuilding>(out component))
 			{
 				if (enable)
 					component.PhysicsEnabled = false;
@@ -339,7 +336,7 @@ namespace ToyBox
 		private void ToggleEnablePhysics(bool enable)
 		{
 			ToyBuilding component;
-			if (ToyWindowHandler.Selected && (ToyWindowHandler.Selected != null && ToyWindowHandler.Selected.TryGetComponent<ToyBuilding>(out component)))
+			if (ToyWindowHandler.Selected && ToyWindowHandler.Selected.TryGetComponent<ToyBuilding>(out component))
 			{
 				if (enable)
 				{
@@ -367,19 +364,19 @@ namespace ToyBox
 		public void TypeChange(int value)
 		{
 			currentType = (RuntimeGizmos.TransformType)value;
-			ToyWindowHandler.TGizmo.transformType = (RuntimeGizmos.TransformType)value;
+			ToyWindowHandler.TGizmo.transformType = currentType;
 		}
 
 		public void SpaceChange(int value)
 		{
 			currentSpace = (RuntimeGizmos.TransformSpace)value;
-			ToyWindowHandler.TGizmo.space = (RuntimeGizmos.TransformSpace)value;
+			ToyWindowHandler.TGizmo.space = currentSpace;
 		}
 
 		public void PointChange(int value)
 		{
 			currentPoint = (RuntimeGizmos.TransformPivot)value;
-			ToyWindowHandler.TGizmo.pivot = (RuntimeGizmos.TransformPivot)value;
+			ToyWindowHandler.TGizmo.pivot = currentPoint;
 		}
 	}
 }

@@ -33,10 +33,10 @@ namespace ToyBox
 		public static FileSystemWatcher Watcher { get; private set; }
 
 		static Transform lastSelected;
-		static Coroutine findCoroutine;
+		static Coroutine toolboxButtonCoroutine;
 		public bool windowEnabled;
 		Transform targetCanvas;
-		GameObject coolButton;
+		GameObject toolboxButton;
 
 		public static ToyWindowHandler Instance;
 
@@ -64,7 +64,6 @@ namespace ToyBox
 				{
 					TGizmo = MainCam.instance.m_cameraRootTransform.GetComponentInChildren<Camera>().gameObject.AddComponent<TransformGizmo>();
 
-					TGizmo.SetMoveType = KeyCode.None;
 					TGizmo.SetMoveType = KeyCode.None;
 					TGizmo.SetRotateType = KeyCode.None;
 					TGizmo.SetScaleType = KeyCode.None;
@@ -94,11 +93,11 @@ namespace ToyBox
 
 				if (ToyWindow.Instance) ToyWindow.Instance.BakePathfindingButton.interactable = true;
 
-				if (findCoroutine != null)
+				if (toolboxButtonCoroutine != null)
 				{
-					StopCoroutine(findCoroutine);
+					StopCoroutine(toolboxButtonCoroutine);
 				}
-				findCoroutine = StartCoroutine(FindStuff());
+				toolboxButtonCoroutine = StartCoroutine(AddToolboxButton());
 			};
 
 			Watcher = new FileSystemWatcher(Main.ModelsDirPath);
@@ -329,22 +328,22 @@ namespace ToyBox
 					totalBounds.Encapsulate(bounds[i]);
 				}
 
-				var temp = totalBounds;
+				var toysBounds = totalBounds;
 
 				if (!lastBounds.Equals(default(Bounds)))
 				{
 					totalBounds.Encapsulate(lastBounds);
 				}
 
-				lastBounds = temp;
+				lastBounds = toysBounds;
 
 				ValidateAndUpdate(totalBounds);
 			}
 			else if (!lastBounds.Equals(default(Bounds)))
 			{
-				var r = lastBounds;
+				var oldBounds = lastBounds;
 				lastBounds = default;
-				ValidateAndUpdate(r);
+				ValidateAndUpdate(oldBounds);
 			}
 		}
 
@@ -385,22 +384,21 @@ namespace ToyBox
 			if (ToyWindow.Instance) ToyWindow.Instance.BakePathfindingButton.interactable = true;
 		}
 
-		IEnumerator FindStuff()
+		IEnumerator AddToolboxButton()
 		{
-			yield return new WaitUntil(() => (bool)(FindObjectOfType<Landfall.TABS.BattleUIManager>()));
-			var abc = FindObjectOfType<Landfall.TABS.BattleUIManager>();
+			yield return new WaitUntil(() => FindObjectOfType<Landfall.TABS.BattleUIManager>());
+			var battleUI = FindObjectOfType<Landfall.TABS.BattleUIManager>();
 
-			var original = abc.transform.FindChildRecursive("OpenCloseActionGlyph").parent;
-			if (coolButton) yield break;
-			coolButton = Instantiate(original, original.parent).gameObject;
-			coolButton.transform.position -= Vector3.up * (125f * Screen.height / 2160f);
-			var ccc = coolButton.GetComponentsInChildren<Image>();
-			foreach (var img in ccc)
+			var original = battleUI.transform.FindChildRecursive("OpenCloseActionGlyph").parent;
+			if (toolboxButton) yield break;
+			toolboxButton = Instantiate(original, original.parent).gameObject;
+			toolboxButton.transform.position -= Vector3.up * (125f * Screen.height / 2160f);
+			foreach (var img in toolboxButton.GetComponentsInChildren<Image>())
 			{
 				img.sprite = Main.ToolBoxSprite;
 			}
 
-			var button = coolButton.GetComponentInChildren<Button>();
+			var button = toolboxButton.GetComponentInChildren<Button>();
 			button.onClick.AddListener(() =>
 			{
 				windowEnabled = !windowEnabled;
@@ -547,15 +545,14 @@ namespace ToyBox
 			obj.position = position;
 			obj.transform.localScale = Vector3.one;
 			var toy = obj.gameObject.AddComponent<ToyBuilding>();
-			var ins = ToyWindow.Instance;
+			var window = ToyWindow.Instance;
 
 			var dirName = new DirectoryInfo(Main.ModelsDirPath).Name;
-			var newp = path.Substring(path.IndexOf(dirName) + dirName.Length + 1);
 
-			toy.path = newp;
-			toy.IsMapLayer = ins.AffectPathfindingToggle.isOn;
-			toy.CollidersEnabled = ins.CollidersToggle.isOn;
-			toy.PhysicsEnabled = ins.EnablePhysics.isOn;
+			toy.path = path.Substring(path.IndexOf(dirName) + dirName.Length + 1);
+			toy.IsMapLayer = window.AffectPathfindingToggle.isOn;
+			toy.CollidersEnabled = window.CollidersToggle.isOn;
+			toy.PhysicsEnabled = window.EnablePhysics.isOn;
 
 			TGizmo.AddTarget(obj, true);
 		}
