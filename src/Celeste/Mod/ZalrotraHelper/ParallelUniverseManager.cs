@@ -201,13 +201,13 @@ namespace Celeste.Mod.ZalrotraHelper
                 bool has_key = marker.tiles.ContainsKey(universe_id);
                 if (marker.is_fg)
                 {
-                    for (int b = l2; b < r2; b++)
+                    for (int x = l2; x < r2; x++)
                     {
-                        for (int c = t2; c < b2; c++)
+                        for (int y = t2; y < b2; y++)
                         {
-                            char tile = has_key ? marker.universe_tile(universe_id) : initial_tile_data[b, c];
-                            level.SolidsData[b, c] = tile;
-                            data[b - l2 + ((int)marker.X - level.Bounds.X) / 8, c - t2 + ((int)marker.Y - level.Bounds.Y) / 8] = tile;
+                            char tile = has_key ? marker.universe_tile(universe_id) : initial_tile_data[x, y];
+                            level.SolidsData[x, y] = tile;
+                            data[x - l2 + ((int)marker.X - level.Bounds.X) / 8, y - t2 + ((int)marker.Y - level.Bounds.Y) / 8] = tile;
                         }
                     }
                 }
@@ -376,8 +376,8 @@ namespace Celeste.Mod.ZalrotraHelper
                 if (all_textures.Select(x => "decals/" + x).ToList().Contains(dec.Name))
                 {
                     List<string> available_textures = textures_by_element[element];
-                    bool flag = ground_textures.Select(x => "decals/" + x).Contains(dec.Name);
-                    if (flag) { available_textures = available_textures.FindAll(x => ground_textures.Contains(x)); }
+                    bool is_ground = ground_textures.Select(x => "decals/" + x).Contains(dec.Name);
+                    if (is_ground) { available_textures = available_textures.FindAll(x => ground_textures.Contains(x)); }
                     else { available_textures = available_textures.FindAll(x => !ground_textures.Contains(x)); }
                     if (available_textures.Count <= 0) { continue; }
 
@@ -386,7 +386,7 @@ namespace Celeste.Mod.ZalrotraHelper
                     replace.Position.X -= (replace.Width - dec.Width);
                     List<MTexture> new_tex = (List<MTexture>)ZalrotraHelper.getFieldValue(replace, "textures");
                     List<MTexture> old_tex = (List<MTexture>)ZalrotraHelper.getFieldValue(dec, "textures");
-                    if (flag) { replace.Position.Y -= (new_tex[0].Height - old_tex[0].Height) / 2; }
+                    if (is_ground) { replace.Position.Y -= (new_tex[0].Height - old_tex[0].Height) / 2; }
                     else { replace.Position.Y -= (new_tex[0].Height - old_tex[0].Height); }
 
                     dec.RemoveSelf();
@@ -487,11 +487,11 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int ax2 = 0; ax2 < modify_bounds.Height; ax2++)
                 {
-                    int param1 = ax1 + modify_bounds.X;
-                    int param2 = ax2 + modify_bounds.Y;
-                    if (level.SolidsData[param1, param2] == '0') { continue; }
-                    level.SolidsData[param1, param2] = initial_tile_data[param1, param2];
-                    data[ax1, ax2] = level.SolidsData[param1, param2];
+                    int level_x = ax1 + modify_bounds.X;
+                    int level_y = ax2 + modify_bounds.Y;
+                    if (level.SolidsData[level_x, level_y] == '0') { continue; }
+                    level.SolidsData[level_x, level_y] = initial_tile_data[level_x, level_y];
+                    data[ax1, ax2] = level.SolidsData[level_x, level_y];
                 }
             }
             Autotiler.Generated newFgTiles = GFX.FGAutotiler.GenerateMap(data, true);
@@ -500,11 +500,11 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int ax2 = 0; ax2 <= modify_bounds.Height; ax2++)
                 {
-                    int param1 = ax1 + modify_bounds.X;
-                    int param2 = ax2 + modify_bounds.Y;
+                    int level_x = ax1 + modify_bounds.X;
+                    int level_y = ax2 + modify_bounds.Y;
                     MTexture texture = newFgTiles.TileGrid.Tiles[ax1, ax2];
-                    level.SolidTiles.Tiles.Tiles[param1, param2] = texture;
-                    collision_data[param1, param2] = (texture != null);
+                    level.SolidTiles.Tiles.Tiles[level_x, level_y] = texture;
+                    collision_data[level_x, level_y] = (texture != null);
                 }
             }
         }
@@ -533,11 +533,11 @@ namespace Celeste.Mod.ZalrotraHelper
                 for (int ax2 = 0; ax2 < modify_bounds.Height; ax2++)
                 {
                     if (Calc.Random.NextDouble() > chance) { continue; }
-                    int param1 = ax1 + modify_bounds.X;
-                    int param2 = ax2 + modify_bounds.Y;
-                    if (level.SolidsData[param1, param2] == '0') { continue; }
+                    int level_x = ax1 + modify_bounds.X;
+                    int level_y = ax2 + modify_bounds.Y;
+                    if (level.SolidsData[level_x, level_y] == '0') { continue; }
                     char tile = Calc.Choose(Calc.Random, tiles);
-                    level.SolidsData[param1, param2] = tile;
+                    level.SolidsData[level_x, level_y] = tile;
                     data[ax1, ax2] = tile;
                 }
             }
@@ -547,11 +547,11 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int ax2 = 0; ax2 <= modify_bounds.Height; ax2++)
                 {
-                    int param1 = ax1 + modify_bounds.X;
-                    int param2 = ax2 + modify_bounds.Y;
+                    int level_x = ax1 + modify_bounds.X;
+                    int level_y = ax2 + modify_bounds.Y;
                     MTexture texture = newFgTiles.TileGrid.Tiles[ax1, ax2];
-                    level.SolidTiles.Tiles.Tiles[param1, param2] = texture;
-                    collision_data[param1, param2] = (texture != null);
+                    level.SolidTiles.Tiles.Tiles[level_x, level_y] = texture;
+                    collision_data[level_x, level_y] = (texture != null);
                 }
             }
             if (glitch)
@@ -585,10 +585,10 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int ax2 = 0; ax2 < modify_bounds.Height; ax2++)
                 {
-                    int param1 = ax1 + modify_bounds.X;
-                    int param2 = ax2 + modify_bounds.Y;
-                    if (level.SolidsData[param1, param2] == '0') { continue; }
-                    level.SolidsData[param1, param2] = tileID;
+                    int level_x = ax1 + modify_bounds.X;
+                    int level_y = ax2 + modify_bounds.Y;
+                    if (level.SolidsData[level_x, level_y] == '0') { continue; }
+                    level.SolidsData[level_x, level_y] = tileID;
                     data[ax1, ax2] = tileID;
                 }
             }
@@ -598,11 +598,11 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int ax2 = 0; ax2 <= modify_bounds.Height; ax2++)
                 {
-                    int param1 = ax1 + modify_bounds.X;
-                    int param2 = ax2 + modify_bounds.Y;
+                    int level_x = ax1 + modify_bounds.X;
+                    int level_y = ax2 + modify_bounds.Y;
                     MTexture texture = newFgTiles.TileGrid.Tiles[ax1, ax2];
-                    level.SolidTiles.Tiles.Tiles[param1, param2] = texture;
-                    collision_data[param1, param2] = (texture != null);
+                    level.SolidTiles.Tiles.Tiles[level_x, level_y] = texture;
+                    collision_data[level_x, level_y] = (texture != null);
                 }
             }
             if (glitch)
@@ -700,13 +700,13 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int axis2 = 0; axis2 < modify_bounds.Height; axis2++)
                 {
-                    int param1 = axis1 + modify_bounds.X;
-                    int param2 = axis2 + modify_bounds.Y;
+                    int level_x = axis1 + modify_bounds.X;
+                    int level_y = axis2 + modify_bounds.Y;
 
-                    char data = initial_tile_data[param1, param2];
+                    char data = initial_tile_data[level_x, level_y];
                     if (data == '0') { continue; }
-                    float dx = param1 - tbounds.X - ((int)player.Center.X / 8 - lbounds.X);
-                    float dy = param2 - tbounds.Y - ((int)player.Center.Y / 8 - lbounds.Y);
+                    float dx = level_x - tbounds.X - ((int)player.Center.X / 8 - lbounds.X);
+                    float dy = level_y - tbounds.Y - ((int)player.Center.Y / 8 - lbounds.Y);
                     float dist = dx * dx + dy * dy; // DOES NOT TAKE SQRT
 
                     bool standard = dist < squared_core;
@@ -717,16 +717,16 @@ namespace Celeste.Mod.ZalrotraHelper
                         {
                             if (timed)
                             {
-                                if (IsUnchangedTile('h', param1, param2)) { tiletype = 'l'; }
-                                else if (IsUnchangedTile('C', param1, param2)) { tiletype = 'H'; }
-                                else if (IsUnchangedTile('l', param1, param2)) { tiletype = 'm'; }
-                                else if (IsUnchangedTile('m', param1, param2)) { tiletype = 'g'; }
-                                else if (IsUnchangedTile('n', param1, param2)) { tiletype = 'G'; }
+                                if (IsUnchangedTile('h', level_x, level_y)) { tiletype = 'l'; }
+                                else if (IsUnchangedTile('C', level_x, level_y)) { tiletype = 'H'; }
+                                else if (IsUnchangedTile('l', level_x, level_y)) { tiletype = 'm'; }
+                                else if (IsUnchangedTile('m', level_x, level_y)) { tiletype = 'g'; }
+                                else if (IsUnchangedTile('n', level_x, level_y)) { tiletype = 'G'; }
                             }
                             // In the original game this is blocked from appearing (see chapter 11)
                             else if (secrets)
                             {
-                                if (IsUnchangedTile('8', param1, param2))
+                                if (IsUnchangedTile('8', level_x, level_y))
                                 {
                                     tiletype = 'n';
                                 }
@@ -734,7 +734,7 @@ namespace Celeste.Mod.ZalrotraHelper
 
                             if (tiletype != '0')
                             {
-                                level.SolidsData[param1, param2] = tiletype;
+                                level.SolidsData[level_x, level_y] = tiletype;
                                 bg_tile_view[axis1, axis2] = tiletype;
                                 prod[axis1, axis2] = true;
                             }
@@ -745,9 +745,9 @@ namespace Celeste.Mod.ZalrotraHelper
                         if (Calc.Random.NextDouble() < normal_ture_false_prob)
                         {
                             char set_tile;
-                            if (level.SolidsData[param1, param2] != data)
+                            if (level.SolidsData[level_x, level_y] != data)
                             {
-                                set_tile = initial_tile_data[param1, param2];
+                                set_tile = initial_tile_data[level_x, level_y];
                             }
                             else
                             {
@@ -756,18 +756,18 @@ namespace Celeste.Mod.ZalrotraHelper
                                 var allowed = (new char[]{
                   'b', 'c', 'd', 'e', 'g', 'h', 'j', 'k', 'l', 'm', 'E', 'C', 'C',
                   'n', 'A', 'M', 'P'}).ToList();
-                                allowed.Remove(level.SolidsData[param1, param2]);
-                                allowed.Remove(initial_tile_data[param1, param2]);
+                                allowed.Remove(level.SolidsData[level_x, level_y]);
+                                allowed.Remove(initial_tile_data[level_x, level_y]);
                                 set_tile = Calc.Choose(Calc.Random, allowed);
                             }
-                            level.SolidsData[param1, param2] = set_tile;
+                            level.SolidsData[level_x, level_y] = set_tile;
                             bg_tile_view[axis1, axis2] = set_tile;
                             prod[axis1, axis2] = true;
                         }
                         else
                         {
-                            prod[axis1, axis2] = (level.SolidsData[param1, param2] != data);
-                            level.SolidsData[param1, param2] = data;
+                            prod[axis1, axis2] = (level.SolidsData[level_x, level_y] != data);
+                            level.SolidsData[level_x, level_y] = data;
                             bg_tile_view[axis1, axis2] = data;
                         }
                     }
@@ -780,11 +780,11 @@ namespace Celeste.Mod.ZalrotraHelper
             {
                 for (int axis2 = 0; axis2 <= modify_bounds.Height; axis2++)
                 {
-                    int param1 = modify_bounds.X + axis1;
-                    int param2 = modify_bounds.Y + axis2;
+                    int level_x = modify_bounds.X + axis1;
+                    int level_y = modify_bounds.Y + axis2;
 
-                    float dx = param1 - tbounds.X - ((int)player.Center.X / 8 - lbounds.X);
-                    float dy = param2 - tbounds.Y - ((int)player.Center.Y / 8 - lbounds.Y);
+                    float dx = level_x - tbounds.X - ((int)player.Center.X / 8 - lbounds.X);
+                    float dy = level_y - tbounds.Y - ((int)player.Center.Y / 8 - lbounds.Y);
                     float dist = dx * dx + dy * dy;
 
                     if (lizard | farewell)
@@ -792,7 +792,7 @@ namespace Celeste.Mod.ZalrotraHelper
                         if (dist < squared_norm)
                         {
                             // If we're in the danger zone and a vital block is at risk, restore it automatically.
-                            RestoreInitialTile(axis1, axis2, param1, param2);
+                            RestoreInitialTile(axis1, axis2, level_x, level_y);
                         }
                         else if (!farewell)
                         {
