@@ -35,16 +35,16 @@ namespace Celeste.Mod.ZalrotraHelper
             this.hold.PickupCollider = pickup_collider;
             this.hold.SlowFall = false;
             this.hold.SlowRun = true;
-            this.hold.OnPickup = new Action(this.OnPickup);
-            this.hold.OnRelease = new Action<Vector2>(this.OnRelease);
-            this.hold.DangerousCheck = new Func<HoldableCollider, bool>(this.Dangerous);
-            this.hold.OnHitSeeker = new Action<Seeker>(this.HitSeeker);
-            this.hold.OnSwat = new Action<HoldableCollider, int>(this.Swat);
-            this.hold.OnHitSpring = new Func<Spring, bool>(this.HitSpring);
-            this.hold.OnHitSpinner = new Action<Entity>(this.HitSpinner);
+            this.hold.OnPickup = this.OnPickup;
+            this.hold.OnRelease = this.OnRelease;
+            this.hold.DangerousCheck = this.Dangerous;
+            this.hold.OnHitSeeker = this.HitSeeker;
+            this.hold.OnSwat = this.Swat;
+            this.hold.OnHitSpring = this.HitSpring;
+            this.hold.OnHitSpinner = this.HitSpinner;
             this.hold.SpeedGetter = (() => speed);
-            this.onCollideH = new Collision(this.OnCollideH);
-            this.onCollideV = new Collision(this.OnCollideV);
+            this.onCollideH = this.OnCollideH;
+            this.onCollideV = this.OnCollideV;
             speed = new Vector2();
 
             Add(sprite = new Sprite(GFX.Game, "objects/grenade/smallBase"));
@@ -175,29 +175,29 @@ namespace Celeste.Mod.ZalrotraHelper
                 rdist = Math.Abs(e.Right - this.Left)
             };
             collide_dir = Vector2.Zero;
-            bool b = false;
+            bool found = false;
             if (IsNearest(distances.bdist, ref distances) && this.horiz_range(e))
             {
                 collide_dir.Y = -1f;
-                b = true;
+                found = true;
             }
             else if (IsNearest(distances.tdist, ref distances) && this.horiz_range(e))
             {
                 collide_dir.Y = 1f;
-                b = true;
+                found = true;
             }
             else if (IsNearest(distances.ldist, ref distances) && this.verti_range(e))
             {
                 collide_dir.X = 1f;
-                b = true;
+                found = true;
             }
             else if (IsNearest(distances.rdist, ref distances) && this.verti_range(e))
             {
                 collide_dir.X = -1f;
-                b = true;
+                found = true;
             }
 
-            return b;
+            return found;
         }
 
         public void explodeOnPlatforms()
@@ -380,24 +380,24 @@ namespace Celeste.Mod.ZalrotraHelper
                 {
                     // Gravity 800 is halved near the apex (|speed.Y| <= 30), air drag 250 is
                     // halved while rising, and falling speed approaches 200.
-                    float num = 800f;
+                    float gravity = 800f;
                     if (Math.Abs(this.speed.Y) <= 30f)
                     {
-                        num *= 0.5f;
+                        gravity *= 0.5f;
                     }
-                    float num2 = 250f;
+                    float airDrag = 250f;
                     if (this.speed.Y < 0f)
                     {
-                        num2 *= 0.5f;
+                        airDrag *= 0.5f;
                     }
-                    this.speed.X = Calc.Approach(this.speed.X, 0f, num2 * Engine.DeltaTime);
+                    this.speed.X = Calc.Approach(this.speed.X, 0f, airDrag * Engine.DeltaTime);
                     if (this.noGravityTimer > 0f)
                     {
                         this.noGravityTimer -= Engine.DeltaTime;
                     }
                     else
                     {
-                        this.speed.Y = Calc.Approach(this.speed.Y, 200f, num * Engine.DeltaTime);
+                        this.speed.Y = Calc.Approach(this.speed.Y, 200f, gravity * Engine.DeltaTime);
                     }
                 }
             }
@@ -407,47 +407,47 @@ namespace Celeste.Mod.ZalrotraHelper
             base.MoveV(this.speed.Y * Engine.DeltaTime, this.onCollideV, null);
             // Only one bounds rule applies per frame. Past the right edge it is nudged further
             // right and removed 8 px beyond. At the left edge it bounces back at 0.4 of its speed.
-            if (this.Center.X > (float)level.Bounds.Right)
+            if (this.Center.X > level.Bounds.Right)
             {
                 base.MoveH(32f * Engine.DeltaTime, null, null);
-                if (base.Left - 8f > (float)level.Bounds.Right)
+                if (base.Left - 8f > level.Bounds.Right)
                 {
                     base.RemoveSelf();
                 }
             }
-            else if (base.Left < (float)level.Bounds.Left)
+            else if (base.Left < level.Bounds.Left)
             {
-                base.Left = (float)level.Bounds.Left;
+                base.Left = level.Bounds.Left;
                 this.speed.X = -0.4f * speed.X;
             }
-            else if (base.Top < (float)(level.Bounds.Top + 4))
+            else if (base.Top < level.Bounds.Top + 4)
             {
-                base.Top = (float)(level.Bounds.Top + 4);
+                base.Top = level.Bounds.Top + 4;
                 this.speed.Y = 0f;
             }
-            else if (base.Bottom > (float)level.Bounds.Bottom && SaveData.Instance.Assists.Invincible)
+            else if (base.Bottom > level.Bounds.Bottom && SaveData.Instance.Assists.Invincible)
             {
-                base.Bottom = (float)level.Bounds.Bottom;
+                base.Bottom = level.Bounds.Bottom;
                 this.speed.Y = -300f;
                 Audio.Play("event:/game/general/assist_screenbottom", this.Position);
             }
-            else if (base.Top > (float)level.Bounds.Bottom)
+            else if (base.Top > level.Bounds.Bottom)
             {
                 base.RemoveSelf();
                 return;
             }
-            if (base.X < (float)(level.Bounds.Left + 10))
+            if (base.X < level.Bounds.Left + 10)
             {
                 base.MoveH(32f * Engine.DeltaTime, null, null);
             }
-            Player entity = base.Scene.Tracker.GetEntity<Player>();
+            Player player = base.Scene.Tracker.GetEntity<Player>();
             // The gate is briefly made non-collidable so the grenade can slide toward the player's
             // side at 32 px/s without being stopped by it.
             TempleGate templeGate = base.CollideFirst<TempleGate>();
-            if (templeGate != null && entity != null)
+            if (templeGate != null && player != null)
             {
                 templeGate.Collidable = false;
-                base.MoveH((float)Math.Sign(entity.X - base.X) * 32 * Engine.DeltaTime, null, null);
+                base.MoveH(Math.Sign(player.X - base.X) * 32 * Engine.DeltaTime, null, null);
                 templeGate.Collidable = true;
             }
             // Runs after movement so springs, spinners and seekers see the final position this

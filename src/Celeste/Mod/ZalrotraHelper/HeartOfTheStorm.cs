@@ -121,8 +121,8 @@ public partial class HeartOfTheStorm : Actor
     {
         base.Update();
         this.hardVerticalHitSoundCooldown -= Engine.DeltaTime;
-        float num = 800f;
-        float num2 = 310f;
+        float verticalDrag = 800f;
+        float horizontalDrag = 310f;
         this.player = base.Scene.Tracker.GetEntity<Player>();
         if (this.player != null && !base.CollideCheck(this.player))
         {
@@ -136,28 +136,28 @@ public partial class HeartOfTheStorm : Actor
                 this.Repair();
             }
         }
-        foreach (SeekerBarrier entity in base.Scene.Tracker.GetEntities<SeekerBarrier>())
+        foreach (SeekerBarrier barrier in base.Scene.Tracker.GetEntities<SeekerBarrier>())
         {
-            entity.Collidable = true;
-            bool flag = base.CollideCheck(entity);
-            entity.Collidable = false;
-            if (flag)
+            barrier.Collidable = true;
+            bool touching = base.CollideCheck(barrier);
+            barrier.Collidable = false;
+            if (touching)
             {
                 Audio.Play("event:/game/05_mirror_temple/seeker_hit_lightwall", this.Position);
-                float bdist = Math.Abs(entity.Bottom - base.Top);
-                float tdist = Math.Abs(entity.Top - base.Bottom);
-                float ldist = Math.Abs(entity.Left - base.Right);
-                float rdist = Math.Abs(entity.Right - base.Left);
-                bool df(float f) {
+                float bdist = Math.Abs(barrier.Bottom - base.Top);
+                float tdist = Math.Abs(barrier.Top - base.Bottom);
+                float ldist = Math.Abs(barrier.Left - base.Right);
+                float rdist = Math.Abs(barrier.Right - base.Left);
+                bool isNearest(float f) {
                     return (f <= bdist && f <= tdist && f <= ldist && f <= rdist);
                 }
                 
                 Vector2 offset = new Vector2();
                 
-                if (df(bdist)) { offset.Y -= 1; }
-                if (df(tdist)) { offset.Y += 1; }
-                if (df(ldist)) { offset.X += 1; }
-                if (df(rdist)) { offset.X -= 1; }
+                if (isNearest(bdist)) { offset.Y -= 1; }
+                if (isNearest(tdist)) { offset.Y += 1; }
+                if (isNearest(ldist)) { offset.X += 1; }
+                if (isNearest(rdist)) { offset.X -= 1; }
                 
                 if (Hold != null && Hold.IsHeld)
                 {
@@ -177,14 +177,14 @@ public partial class HeartOfTheStorm : Actor
         }
         else
         {
-            this.Speed.Y = Calc.Approach(this.Speed.Y, 0f, num * Engine.DeltaTime);
+            this.Speed.Y = Calc.Approach(this.Speed.Y, 0f, verticalDrag * Engine.DeltaTime);
         }
         if (this.Speed.Y > 10f)
         {
             this.Speed.Y = 10f;
-            num2 *= 0.5f;
+            horizontalDrag *= 0.5f;
         }
-        this.Speed.X = Calc.Approach(this.Speed.X, 0f, num2 * Engine.DeltaTime);
+        this.Speed.X = Calc.Approach(this.Speed.X, 0f, horizontalDrag * Engine.DeltaTime);
         if (this.canHold && this.Hold != null && !this.Hold.IsHeld)
         {
             float radius = 10f;
@@ -212,38 +212,38 @@ public partial class HeartOfTheStorm : Actor
         base.MoveH(this.Speed.X * Engine.DeltaTime, this.onCollideH, null);
         base.MoveV(this.Speed.Y * Engine.DeltaTime, this.onCollideV, null);
         Level level = base.SceneAs<Level>();
-        if (base.Center.X > (float)level.Bounds.Right)
+        if (base.Center.X > level.Bounds.Right)
         {
             base.MoveH(32f * Engine.DeltaTime, null, null);
-            if (base.Left - 8f > (float)level.Bounds.Right)
+            if (base.Left - 8f > level.Bounds.Right)
             {
                 RemoveWithGui();
             }
         }
-        else if (base.Left < (float)level.Bounds.Left)
+        else if (base.Left < level.Bounds.Left)
         {
-            base.Left = (float)level.Bounds.Left;
+            base.Left = level.Bounds.Left;
             this.Speed.X = this.Speed.X * -0.4f;
         }
-        else if (base.Top < (float)(level.Bounds.Top - 4))
+        else if (base.Top < level.Bounds.Top - 4)
         {
             if (this.Hold == null || !this.Hold.IsHeld)
             {
-                base.Top = (float)(level.Bounds.Top + 4);
+                base.Top = level.Bounds.Top + 4;
                 this.Speed.Y = 0f;
             }
         }
-        else if (base.Bottom > (float)level.Bounds.Bottom && SaveData.Instance.Assists.Invincible)
+        else if (base.Bottom > level.Bounds.Bottom && SaveData.Instance.Assists.Invincible)
         {
-            base.Bottom = (float)level.Bounds.Bottom;
+            base.Bottom = level.Bounds.Bottom;
             this.Speed.Y = -300f;
             Audio.Play("event:/game/general/assist_screenbottom", this.Position);
         }
-        else if (base.Top > (float)level.Bounds.Bottom && !this.breaking)
+        else if (base.Top > level.Bounds.Bottom && !this.breaking)
         {
             Heartbreak(Vector2.Zero);
         }
-        if (base.X < (float)(level.Bounds.Left + 10))
+        if (base.X < level.Bounds.Left + 10)
         {
             base.MoveH(32f * Engine.DeltaTime, null, null);
         }
@@ -360,7 +360,6 @@ public partial class HeartOfTheStorm : Actor
 
     public bool Dangerous(HoldableCollider holdableCollider)
     {
-        bool moving = Speed != Vector2.Zero;
         if (!this.Hold.IsHeld)
         {
             return hitSeeker != holdableCollider;
@@ -427,7 +426,6 @@ public partial class HeartOfTheStorm : Actor
         this.AllowPushing = true;
         this.bounceImmunityDelay = 0.1f;
         this.Speed = Math.Max(this.player.Speed.Length() / 180f, 1f) * force * 140f;
-        Vector2 origSpeed = new Vector2(this.Speed.X, this.Speed.Y);
         this.MoveH(Math.Sign(this.Speed.X) * this.player.Width, null);
 
     }
@@ -442,7 +440,7 @@ public partial class HeartOfTheStorm : Actor
         }
         breaking = true;
         Level level = Engine.Scene as Level;
-        ZalrotraHelper.SetLevelFlag(level, "zalrotra_helper_hots_heart_has_broken");
+        ZalrotraHelper.SetLevelFlag(level, HeartbreakFlag);
         splitSpeeds.Add(new Vector2(-1 + 2 * Calc.NextFloat(Calc.Random), -1 + 2 * Calc.NextFloat(Calc.Random)));
         splitSpeeds.Add(new Vector2(-1 + 2 * Calc.NextFloat(Calc.Random), -1 + 2 * Calc.NextFloat(Calc.Random)));
         splitSprites[0].Position = new Vector2(Position.X, Position.Y);
