@@ -40,8 +40,8 @@ namespace Celeste.Mod.ZalrotraHelper {
 
         public static bool EntityInView(Level level, Entity entity) {
             Camera camera = level.Camera;
-            return entity.X > (float)camera.X - entity.Width && entity.Y > (float)camera.Y - entity.Height && 
-                entity.X < (float)camera.X + 320f + entity.Width && entity.Y < (float)camera.Y + 180f + entity.Height;
+            return entity.X > camera.X - entity.Width && entity.Y > camera.Y - entity.Height && 
+                entity.X < camera.X + 320f + entity.Width && entity.Y < camera.Y + 180f + entity.Height;
         }
 
         public static void Log(string str) {
@@ -73,8 +73,8 @@ namespace Celeste.Mod.ZalrotraHelper {
         private void LevelBeforeRenderGrabPlayer(On.Celeste.Level.orig_BeforeRender orig, Level self) {
             orig(self);
 
-            var holder = self.Tracker.GetEntity<Player>();
-            if (holder == null)
+            var player = self.Tracker.GetEntity<Player>();
+            if (player == null)
                 return;
 
             if (grab_player == null || grab_player.IsDisposed) {
@@ -84,12 +84,12 @@ namespace Celeste.Mod.ZalrotraHelper {
             Engine.Graphics.GraphicsDevice.SetRenderTarget(grab_player);
             Engine.Graphics.GraphicsDevice.Clear(Calc.HexToColor("000000"));
 
-            var oldColor = holder.Sprite.Color;
-            holder.Sprite.SetColor(Color.Black);
+            var oldColor = player.Sprite.Color;
+            player.Sprite.SetColor(Color.Black);
             Draw.SpriteBatch.Begin();
-            holder.Render();
+            player.Render();
             Draw.SpriteBatch.End();
-            holder.Sprite.SetColor(oldColor);
+            player.Sprite.SetColor(oldColor);
 
             Engine.Instance.GraphicsDevice.SetRenderTarget(GameplayBuffers.Gameplay);
         }
@@ -97,14 +97,13 @@ namespace Celeste.Mod.ZalrotraHelper {
         private void LevelRenderDarkenPlayerInWater(On.Celeste.Level.orig_Render orig, Level self) {
             orig(self);
 
-            var lights = self.Tracker.GetEntities<Water>();
-            var holder = self.Tracker.GetEntity<Player>();
-            if (holder == null) return;
+            var player = self.Tracker.GetEntity<Player>();
+            if (player == null) return;
 
             Rectangle grab_bounds = new Rectangle(0, 0, grab_player.Width, grab_player.Height);
 
             Draw.SpriteBatch.Begin();
-            Draw.SpriteBatch.Draw(grab_player, holder.Position, grab_bounds, Color.White);
+            Draw.SpriteBatch.Draw(grab_player, player.Position, grab_bounds, Color.White);
             Draw.SpriteBatch.End();
         }
 
@@ -359,14 +358,13 @@ namespace Celeste.Mod.ZalrotraHelper {
 
             level.OnEndOfFrame += delegate {
                 player.Leader.StoreStrawberries();
-                Vector2 playerPos = player.Position;
 
                 level.Remove(player);
 
                 level.UnloadLevel();
 
                 level.Session.Level = roomName;
-                level.Session.RespawnPoint = new Vector2?(level.GetSpawnPoint(new Vector2((float)level.Bounds.Left, (float)level.Bounds.Top) + (spawnPos != null? spawnPos.Value : Vector2.Zero)));
+                level.Session.RespawnPoint = level.GetSpawnPoint(new Vector2(level.Bounds.Left, level.Bounds.Top) + (spawnPos != null? spawnPos.Value : Vector2.Zero));
 
                 level.LoadLevel(introType, false);
                 level.Entities.UpdateLists();
@@ -393,9 +391,6 @@ namespace Celeste.Mod.ZalrotraHelper {
                 roomName = level.Session.Level;
             }
 
-            bool tag = player.TagCheck((int)Tags.Global);
-            
-
             level.OnEndOfFrame += delegate
             {
                 player.Leader.StoreStrawberries();
@@ -410,7 +405,7 @@ namespace Celeste.Mod.ZalrotraHelper {
                 level.Add(player);
                 player.Position = new Vector2(level.Bounds.Left + playerPos.X, level.Bounds.Top + playerPos.Y);
 
-                level.Session.RespawnPoint = new Vector2?(level.GetSpawnPoint(player.Position));
+                level.Session.RespawnPoint = level.GetSpawnPoint(player.Position);
 
                 if (level.Wipe != null)
                     level.Wipe.Cancel();
