@@ -70,7 +70,7 @@ namespace Celeste {
 
     public class Player : Actor {
         public enum IntroTypes { Transition, Respawn, None }
-        public const int StNormal = 0, StDash = 2, StBoost = 4, StLaunch = 7, StSummitLaunch = 10, StDummy = 11;
+        public const int StNormal = 0, StDash = 2, StBoost = 4, StLaunch = 7, StSummitLaunch = 10, StDummy = 11, StReflectionFall = 18;
         public Vector2 Speed, DashDir;
         public bool Dead, OnSafeGround;
         public int Dashes = 1, MaxDashes = 1;

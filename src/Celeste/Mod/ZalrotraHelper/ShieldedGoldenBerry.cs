@@ -63,19 +63,17 @@ namespace Celeste.Mod.ZalrotraHelper {
                     data.Name = "ZalrotraHelper/ShieldedGoldenBerry";
                     data.Values = new Dictionary<string, object>();
                     data.Values["maxShields"] = maxShields;
-                    ShieldedGoldenBerry e;
-                    e = new ShieldedGoldenBerry(data, Vector2.Zero, new EntityID(level.Session.Level, data.ID));
-                    level.Add(e);
+                    level.Add(new ShieldedGoldenBerry(data, Vector2.Zero, new EntityID(level.Session.Level, data.ID)));
                 }
             }
         }
         //copy of the player's death routine, used when the shield absorbs a death
         private static PlayerDeadBody ShieldBerryProtectedDie(Level level, Player player, Vector2 direction, bool evenIfInvincible, bool registerDeathInStats) {
             Session session = level.Session;
-            bool flag = !evenIfInvincible && (bool)SaveData.Instance.Assists.Invincible;
+            bool invincible = !evenIfInvincible && SaveData.Instance.Assists.Invincible;
             // Returns null when the player is already dead, when the invincibility assist applies
-            // and evenIfInvincible is false, or in state 18.
-            if (!player.Dead && !flag && player.StateMachine.State != 18) {
+            // and evenIfInvincible is false, or in the reflection fall state.
+            if (!player.Dead && !invincible && player.StateMachine.State != Player.StReflectionFall) {
                 player.Stop((SoundSource)ZalrotraHelper.getFieldValue(player, "wallSlideSfx"));
                 if (registerDeathInStats) {
                     ++session.Deaths;
@@ -96,18 +94,18 @@ namespace Celeste.Mod.ZalrotraHelper {
                 level.InCutscene = false;
                 level.Shake(0.3f);
                 Input.Rumble(RumbleStrength.Light, RumbleLength.Medium);
-                PlayerDeadBody entity = new PlayerDeadBody(player, direction);
+                PlayerDeadBody body = new PlayerDeadBody(player, direction);
                 // The reload waits for the end of the frame. Strawberries are restored only after
                 // it, onto the new player's leader.
-                entity.DeathAction = () =>
+                body.DeathAction = () =>
                     level.OnEndOfFrame += () => {
                         level.Reload();
                         Leader.RestoreStrawberries((Engine.Scene as Level).Tracker.GetEntity<Player>().Leader);
                     };
-                level.Add(entity);
+                level.Add(body);
                 level.Remove(player);
                 level.Tracker.GetEntity<Lookout>()?.StopInteracting();
-                return entity;
+                return body;
             }
             else return null;
         }
@@ -119,8 +117,7 @@ namespace Celeste.Mod.ZalrotraHelper {
         internal static void OnPlayer(On.Celeste.Strawberry.orig_OnPlayer orig, Strawberry self, Player player) {
             if (self.Follower.Leader != null)
                 return;
-            bool flag = self.GetType() == typeof(ShieldedGoldenBerry);
-            if (flag) {
+            if (self.GetType() == typeof(ShieldedGoldenBerry)) {
 
                 if (Input.Grab.Check) {//this is for the bronze effect as well
                     ((ShieldedGoldenBerry)self).recharging = true;
@@ -239,10 +236,10 @@ namespace Celeste.Mod.ZalrotraHelper {
             if (IsShielded()) {
                 //need to draw the ball around us!
                 if (shieldVisual != null && !shieldVisual.IsDisposed) {
-                    Vector2 origin = new Vector2((float)shieldVisual.Width, (float)shieldVisual.Height) / 2f;
+                    Vector2 origin = new Vector2(shieldVisual.Width, shieldVisual.Height) / 2f;
 
                     // The origin is half the target size, so the circle is centred on the berry.
-                    Draw.SpriteBatch.Draw(shieldVisual, this.Center, new Rectangle?(shieldVisual.Bounds), Color.White, 0f, origin, Vector2.One, SpriteEffects.None, 0f);
+                    Draw.SpriteBatch.Draw(shieldVisual, this.Center, shieldVisual.Bounds, Color.White, 0f, origin, Vector2.One, SpriteEffects.None, 0f);
                 }
                 else {
                     //just draw a circle
