@@ -34,7 +34,7 @@ namespace Celeste.Mod.ZalrotraHelper
             Depth = 1000;
             temporary = data.Bool("temporary");
             base.Collider = new Hitbox(24f, 24f, -12f, -12f);
-            base.Add(new PlayerCollider(new Action<Player>(this.OnPlayer), null, new Hitbox(30f, 30f, -15f, -15f)));
+            base.Add(new PlayerCollider(this.OnPlayer, null, new Hitbox(30f, 30f, -15f, -15f)));
         }
 
         private void OnPlayer(Player player)

@@ -137,30 +137,30 @@ namespace Celeste.Mod.ZalrotraHelper
                 // Full-screen flash over the 1920x1080 HUD canvas, faded by flash_strength.
                 Monocle.Draw.Rect(0f, 0f, 1920f, 1080f, flash_color * flash_strength);
             }
-            long num = this.TimeRemaining();
+            long remaining = this.TimeRemaining();
             // Once the music passes defeat_time, no timer is drawn; the flash above still is.
-            if (num < 0) return;
-            string text = Calc.ShortGameplayFormat(TimeSpan.FromMilliseconds(num));
+            if (remaining < 0) return;
+            string text = Calc.ShortGameplayFormat(TimeSpan.FromMilliseconds(remaining));
             PixelFont font = Dialog.Languages["english"].Font;
             float fontFaceSize = Dialog.Languages["english"].FontFaceSize;
-            float num2 = 32f;
-            float num3 = 100f;
-            Color color = Color.White;
-            Color color5 = Color.LightGray;
+            float x = 32f;
+            float y = 100f;
+            Color digitColor = Color.White;
+            Color separatorColor = Color.LightGray;
             for (int i = 0; i < text.Length; i++)
             {
                 char c = text[i];
                 if (c == '.')
                 {
-                    // num3 is not reset, so the '.' and every character after it sit 5 px higher.
-                    num3 -= 5f;
+                    // y is not reset, so the '.' and every character after it sit 5 px higher.
+                    y -= 5f;
                 }
-                Color color2 = ((c == ':' || c == '.') ? color5 : color);
+                Color charColor = ((c == ':' || c == '.') ? separatorColor : digitColor);
                 // Each character is centred in its slot: the widest digit or the separator width,
                 // plus a 4 px gap.
-                float num4 = ((c == ':' || c == '.') ? spacerWidth : numberWidth) + 4f;
-                font.DrawOutline(fontFaceSize, c.ToString(), new Vector2(num2 + num4 / 2f, num3), new Vector2(0.5f, 1f), Vector2.One, color2, 2f, Color.Black);
-                num2 += num4;
+                float slotWidth = ((c == ':' || c == '.') ? spacerWidth : numberWidth) + 4f;
+                font.DrawOutline(fontFaceSize, c.ToString(), new Vector2(x + slotWidth / 2f, y), new Vector2(0.5f, 1f), Vector2.One, charColor, 2f, Color.Black);
+                x += slotWidth;
             }
         }
     }

@@ -33,7 +33,7 @@ namespace Celeste.Mod.ZalrotraHelper
 
                 for (float i = 0; i < parent.rippleWidth; i++)
                 {
-                    float iRatio = (float)i / parent.rippleWidth;
+                    float iRatio = i / parent.rippleWidth;
                     float iRatioMid = iRatio < 0.5f ? iRatio : 1 - iRatio;
                     Draw.Circle(start, InnerRadius() + i, Color.Lerp(Color.White * parent.innerStrength, Color.White * parent.outerStrength, iRatioMid), parent.resolution);
                 }

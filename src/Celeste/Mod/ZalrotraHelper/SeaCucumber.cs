@@ -89,8 +89,8 @@ namespace Celeste.Mod.ZalrotraHelper
 
             if (!holdable.IsHeld)
             {
-                MoveH(Speed.X * Engine.DeltaTime, new Collision(OnCollideH), null);
-                MoveV(Speed.Y * Engine.DeltaTime, new Collision(OnCollideV), null);
+                MoveH(Speed.X * Engine.DeltaTime, OnCollideH, null);
+                MoveV(Speed.Y * Engine.DeltaTime, OnCollideV, null);
             }
 
             {
