@@ -54,65 +54,65 @@ namespace ToyBox
 			{
 				{
 					this.PosXField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.position = new Vector3(num, t.position.y, t.position.z);
+						t.position = new Vector3(value, t.position.y, t.position.z);
 					}
 				},
 				{
 					this.PosYField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.position = new Vector3(t.position.x, num, t.position.z);
+						t.position = new Vector3(t.position.x, value, t.position.z);
 					}
 				},
 				{
 					this.PosZField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.position = new Vector3(t.position.x, t.position.y, num);
+						t.position = new Vector3(t.position.x, t.position.y, value);
 					}
 				},
 				{
 					this.RotXField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.eulerAngles = new Vector3(num, t.eulerAngles.y, t.eulerAngles.z);
+						t.eulerAngles = new Vector3(value, t.eulerAngles.y, t.eulerAngles.z);
 					}
 				},
 				{
 					this.RotYField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.eulerAngles = new Vector3(t.eulerAngles.x, num, t.eulerAngles.z);
+						t.eulerAngles = new Vector3(t.eulerAngles.x, value, t.eulerAngles.z);
 					}
 				},
 				{
 					this.RotZField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.eulerAngles = new Vector3(t.eulerAngles.x, t.eulerAngles.y, num);
+						t.eulerAngles = new Vector3(t.eulerAngles.x, t.eulerAngles.y, value);
 					}
 				},
 				{
 					this.ScaleXField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.localScale = new Vector3(num, t.localScale.y, t.localScale.z);
+						t.localScale = new Vector3(value, t.localScale.y, t.localScale.z);
 					}
 				},
 				{
 					this.ScaleYField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.localScale = new Vector3(t.localScale.x, num, t.localScale.z);
+						t.localScale = new Vector3(t.localScale.x, value, t.localScale.z);
 					}
 				},
 				{
 					this.ScaleZField,
-					delegate(Transform t, float num)
+					delegate(Transform t, float value)
 					{
-						t.localScale = new Vector3(t.localScale.x, t.localScale.y, num);
+						t.localScale = new Vector3(t.localScale.x, t.localScale.y, value);
 					}
 				}
 			};
@@ -297,15 +297,15 @@ namespace ToyBox
 		// When editing of an InputField ends, it parses the text (0 if it can't be parsed) and applies the value to the matching axis of the selected object's transform
 		public void ChangeTransform(TMP_InputField field)
 		{
-			float num = 0f;
+			float value = 0f;
 			try
 			{
-				num = float.Parse(field.text.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
+				value = float.Parse(field.text.Replace(",", "."), System.Globalization.CultureInfo.InvariantCulture);
 			}
 			catch{}
-			field.text = num.ToString(System.Globalization.CultureInfo.InvariantCulture);
+			field.text = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 			if(ToyWindowHandler.Selected)
-				this.InputToTransform[field].Invoke(ToyWindowHandler.Selected, num);
+				this.InputToTransform[field].Invoke(ToyWindowHandler.Selected, value);
 		}
 
 		// Whenever you click on the collider's toggle, it changes CollidersEnabled in ToyBuilding
