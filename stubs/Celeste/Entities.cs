@@ -354,7 +354,6 @@ namespace Celeste {
     public class TempleGate : Solid { public TempleGate(Vector2 position, int height) : base(position, 8f, height, true) { } }
     public class TouchSwitch : Entity { public static ParticleType P_FireWhite = new ParticleType(); public bool Activated; public void TurnOn() => Activated = true; }
     public class Booster : Entity { public void PlayerReleased() { } public void PlayerDied() { } }
-    public class Water : Entity { }
     public class Lookout : Entity { public void StopInteracting() { } }
     public class Spikes : Entity { }
 

@@ -341,8 +341,6 @@ namespace Celeste {
         public AreaKey(int id, AreaMode mode = AreaMode.Normal) { ID = id; Mode = mode; }
     }
 
-    public class AreaData { public static AreaData Get(int id) => new AreaData(); }
-
     public struct Assists { public bool Invincible; }
 
     public class SaveData {

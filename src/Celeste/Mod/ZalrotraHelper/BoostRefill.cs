@@ -14,7 +14,7 @@ namespace Celeste.Mod.ZalrotraHelper
             Final,
         }
 
-        public BoostRefill.BoostType type;
+        public BoostType type;
         public Sprite sprite;
         public Sprite flash;
 
@@ -52,7 +52,6 @@ namespace Celeste.Mod.ZalrotraHelper
         }
         private void onPlayer(Player player) {
             flash.Visible = false;
-            AreaData areaData = AreaData.Get(1);
             
             player.X = base.CenterX;
             if (type == BoostType.Normal)

@@ -66,7 +66,7 @@ namespace Celeste.Mod.ZalrotraHelper {
             }
         }
 
-        public virtual void OnPlayer(Player obj)
+        public virtual void OnPlayer(Player player)
         {
             if (!collected && Collect())
             {

@@ -105,7 +105,7 @@ public partial class HeartOfTheStorm : Actor
         }
         base.Add(new DashListener(OnPlayerDash));
     }
-    private void OnPlayerDash(Vector2 obj)
+    private void OnPlayerDash(Vector2 direction)
     {
         this.bounceImmunityDelay = 0f;
         this.playerInReleasedHeart = false;

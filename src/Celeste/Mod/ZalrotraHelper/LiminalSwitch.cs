@@ -143,7 +143,7 @@ namespace Celeste.Mod.ZalrotraHelper
             inactive_image.Visible = !activatable;
             top_lever_image.Visible = activatable;
             bottom_lever_image.Visible = !activatable;
-            foreach (Monocle.Sprite image in new Sprite[] { active_image, inactive_image, bottom_lever_image, top_lever_image })
+            foreach (Sprite image in new Sprite[] { active_image, inactive_image, bottom_lever_image, top_lever_image })
             {
                 image.Color = GetColor();
             }

@@ -59,9 +59,9 @@ namespace Celeste.Mod.ZalrotraHelper
 
         private void OnPlayer(Player player)
         {
-            Vector2 vector = Vector2.Subtract(player.Center, Center);
-            vector.Normalize();
-            player.Die(vector);
+            Vector2 direction = Vector2.Subtract(player.Center, Center);
+            direction.Normalize();
+            player.Die(direction);
         }
 
         public override void Added(Scene scene)

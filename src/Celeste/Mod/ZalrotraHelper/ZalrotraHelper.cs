@@ -279,7 +279,7 @@ namespace Celeste.Mod.ZalrotraHelper {
 
             if (!dir4normalise && Math.Abs(player.Speed.X) < 100f) {
                 if (player.Speed.X == 0) {
-                    player.Speed.X = (float)-(int)player.Facing * 100f;
+                    player.Speed.X = -(int)player.Facing * 100f;
                 }
                 else {
                     player.Speed.X = Math.Sign(player.Speed.X) * 100f;
